@@ -1,0 +1,61 @@
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace Dorbefen.FlexProfiles.ManagementConsole
+{
+    /// <summary>A list view that shows EmptyText in its client area while it has no rows.</summary>
+    public class EmptyListView : ListView
+    {
+        private const int WM_PAINT = 0x000F;
+
+        private string emptyText = string.Empty;
+
+        public string EmptyText
+        {
+            get => emptyText;
+            set
+            {
+                emptyText = value ?? string.Empty;
+                Invalidate(true);
+            }
+        }
+
+        /// <summary>
+        /// As the Windows list view does, the image list's handle is made with the list's, so images
+        /// added after that are copied at once and may be disposed by the caller.
+        /// </summary>
+        protected override void OnHandleCreated(System.EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            _ = SmallImageList?.Handle;
+        }
+
+        protected override void WndProc(ref Message m)
+        {
+            base.WndProc(ref m);
+            if (m.Msg == WM_PAINT)
+            {
+                using (Graphics graphics = CreateGraphics())
+                {
+                    DrawEmptyText(graphics, ClientRectangle);
+                }
+            }
+        }
+
+        /// <summary>Under Mono the rows are drawn by a child control, which gets the text instead.</summary>
+        protected override void OnControlAdded(ControlEventArgs e)
+        {
+            base.OnControlAdded(e);
+            e.Control.Paint += (sender, args) => DrawEmptyText(args.Graphics, ((Control)sender).ClientRectangle);
+        }
+
+        private void DrawEmptyText(Graphics graphics, Rectangle bounds)
+        {
+            if (Items.Count == 0 && emptyText.Length > 0)
+            {
+                bounds.Height = Font.Height * 4;
+                TextRenderer.DrawText(graphics, emptyText, Font, bounds, SystemColors.GrayText, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            }
+        }
+    }
+}
