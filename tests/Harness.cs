@@ -2,6 +2,7 @@ using Dorbefen.FlexProfiles.ManagementConsole;
 using Dorbefen.FlexProfiles.Support;
 using Dorbefen.FlexProfiles.Support.Properties;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
@@ -25,6 +26,9 @@ namespace EvteToSupport.Tests
         private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
 
         private readonly HashSet<Form> seen = new HashSet<Form>();
+
+        /// <summary>Mono's Windows Forms keeps state per thread: every test runs on one UI thread.</summary>
+        private static readonly BlockingCollection<Action> Work = StartUiThread();
 
         private Harness()
         {
@@ -63,23 +67,29 @@ namespace EvteToSupport.Tests
         public static void Run(Action<Harness> test)
         {
             Exception error = null;
-            Thread thread = new Thread(() =>
+            using (ManualResetEventSlim done = new ManualResetEventSlim())
             {
-                try
+                Work.Add(() =>
                 {
-                    using (Harness harness = new Harness())
+                    try
                     {
-                        test(harness);
+                        using (Harness harness = new Harness())
+                        {
+                            test(harness);
+                        }
                     }
-                }
-                catch (Exception e)
-                {
-                    error = e;
-                }
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
+                    catch (Exception e)
+                    {
+                        error = e;
+                    }
+                    finally
+                    {
+                        done.Set();
+                    }
+                });
+                done.Wait();
+            }
+
             if (error != null)
             {
                 ExceptionDispatchInfo.Capture(error is TargetInvocationException ? error.InnerException : error).Throw();
@@ -153,6 +163,22 @@ namespace EvteToSupport.Tests
             Form?.Dispose();
             Environment.CurrentDirectory = Path.GetTempPath();
             Directory.Delete(Root, true);
+        }
+
+        private static BlockingCollection<Action> StartUiThread()
+        {
+            BlockingCollection<Action> work = new BlockingCollection<Action>();
+            Thread thread = new Thread(() =>
+            {
+                foreach (Action action in work.GetConsumingEnumerable())
+                {
+                    action();
+                }
+            });
+            thread.IsBackground = true;
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return work;
         }
 
         private static void Copy(string from, string to)

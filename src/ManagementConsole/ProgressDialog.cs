@@ -14,6 +14,8 @@ namespace Dorbefen.FlexProfiles.ManagementConsole
 
         private readonly Timer timer = new Timer();
 
+        private bool disposeWhenClosed;
+
         public ProgressDialog(string title, string description)
         {
             Text = title;
@@ -50,6 +52,22 @@ namespace Dorbefen.FlexProfiles.ManagementConsole
             set => timer.Interval = value;
         }
 
+        /// <summary>
+        /// Under Mono, a dialog disposed inside its own modal loop makes the next message box end at
+        /// once and leaves the loop running; a Dispose that arrives while the dialog is shown
+        /// therefore waits until ShowDialog returns.
+        /// </summary>
+        public new DialogResult ShowDialog(IWin32Window owner)
+        {
+            DialogResult result = base.ShowDialog(owner);
+            if (disposeWhenClosed)
+            {
+                Dispose();
+            }
+
+            return result;
+        }
+
         protected override void OnShown(System.EventArgs e)
         {
             base.OnShown(e);
@@ -64,6 +82,12 @@ namespace Dorbefen.FlexProfiles.ManagementConsole
 
         protected override void Dispose(bool disposing)
         {
+            if (disposing && Modal)
+            {
+                disposeWhenClosed = true;
+                return;
+            }
+
             if (disposing)
             {
                 timer.Dispose();

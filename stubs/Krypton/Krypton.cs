@@ -229,6 +229,29 @@ namespace ComponentFactory.Krypton.Toolkit
         public InputControlStyle InputControlStyle { get; set; }
 
         public PaletteMode PaletteMode { get; set; }
+
+        /// <summary>
+        /// Enter validates the box and presses the form's accept button without moving the focus,
+        /// as on Windows; Mono's form would move the focus to the button first.
+        /// </summary>
+        protected override bool ProcessDialogKey(Keys keyData)
+        {
+            Form form = FindForm();
+            if (keyData == Keys.Enter && form?.AcceptButton != null)
+            {
+                CancelEventArgs validating = new CancelEventArgs();
+                OnValidating(validating);
+                if (!validating.Cancel)
+                {
+                    OnValidated(EventArgs.Empty);
+                    form.AcceptButton.PerformClick();
+                }
+
+                return true;
+            }
+
+            return base.ProcessDialogKey(keyData);
+        }
     }
 
     public class KryptonComboBox : ComboBox
