@@ -755,7 +755,7 @@ namespace Dorbefen.FlexProfiles.Support
                         continue;
                     }
 
-                    string size = GetStringFromKBSize(wIN32_FIND_DATA.nFileSizeLow);
+                    string size = GetStringFromKBSize(((long)wIN32_FIND_DATA.nFileSizeHigh << 32) | wIN32_FIND_DATA.nFileSizeLow);
                     // The left-to-right mark keeps the size in parentheses in place with
                     // right-to-left text. Doubled ampersands keep "&" from becoming a mnemonic.
                     MenuItem menuItem3 = new MenuItem(string.Format("{0} \u200E({1})", time, size).Replace("&", "&&"), OnRestoreItemClick);
@@ -927,7 +927,7 @@ namespace Dorbefen.FlexProfiles.Support
                         continue;
                     }
 
-                    string size = GetStringFromKBSize(wIN32_FIND_DATA.nFileSizeLow);
+                    string size = GetStringFromKBSize(((long)wIN32_FIND_DATA.nFileSizeHigh << 32) | wIN32_FIND_DATA.nFileSizeLow);
                     KryptonContextMenuItem kryptonContextMenuItem = new KryptonContextMenuItem(string.Format("{0} \u200E({1})", time, size).Replace("&", "&&"), OnRestoreItemClick);
                     kryptonContextMenuItem.Tag = new global::System.Pair<ArchiveTag, string>(archiveTagForSelectedFile, backupArchive);
                     kryptonContextMenuItems.Items.Add(kryptonContextMenuItem);
@@ -1215,9 +1215,7 @@ namespace Dorbefen.FlexProfiles.Support
                                 ImageIndex = 0,
                                 Name = name
                             };
-                            // Only the low 32 bits of the size are read, so files of 4 GB or more
-                            // show a wrapped size.
-                            long num3 = wIN32_FIND_DATA.nFileSizeLow;
+                            long num3 = ((long)wIN32_FIND_DATA.nFileSizeHigh << 32) | wIN32_FIND_DATA.nFileSizeLow;
                             num2 += num3;
                             listViewItem.SubItems.Add(new ListViewItem.ListViewSubItem
                             {
@@ -1293,7 +1291,7 @@ namespace Dorbefen.FlexProfiles.Support
                                 {
                                     Tag = 0L
                                 });
-                                long num5 = wIN32_FIND_DATA2.nFileSizeLow;
+                                long num5 = ((long)wIN32_FIND_DATA2.nFileSizeHigh << 32) | wIN32_FIND_DATA2.nFileSizeLow;
                                 num += num5;
                                 listViewItem.SubItems.Add(new ListViewItem.ListViewSubItem
                                 {
@@ -1324,7 +1322,7 @@ namespace Dorbefen.FlexProfiles.Support
                                 // index 1 is the archive size.
                                 ListViewItem.ListViewSubItem item2 = listViewItem.SubItems[2];
                                 long value = Convert.ToInt64(item2.Tag);
-                                long num6 = wIN32_FIND_DATA2.nFileSizeLow;
+                                long num6 = ((long)wIN32_FIND_DATA2.nFileSizeHigh << 32) | wIN32_FIND_DATA2.nFileSizeLow;
                                 num += num6;
                                 value += num6;
                                 item2.Tag = value;
@@ -1362,8 +1360,9 @@ namespace Dorbefen.FlexProfiles.Support
                         // size is read before the enumerator moves on.
                         foreach (string item3 in PathHelper.GetMatchingFiles(tag.LogPath, multiple: false, safeLocalHandle4).Concat(PathHelper.GetMatchingFiles(path6, multiple: false, safeLocalHandle4)))
                         {
-                            long nFileSizeLow = ((NativeMethods.WIN32_FIND_DATA)Marshal.PtrToStructure(safeLocalHandle4.DangerousGetHandle(), typeof(NativeMethods.WIN32_FIND_DATA))).nFileSizeLow;
-                            string key = $"{Path.GetFileName(item3)} \u200E({GetStringFromKBSize(nFileSizeLow)})";
+                            NativeMethods.WIN32_FIND_DATA wIN32_FIND_DATA4 = (NativeMethods.WIN32_FIND_DATA)Marshal.PtrToStructure(safeLocalHandle4.DangerousGetHandle(), typeof(NativeMethods.WIN32_FIND_DATA));
+                            long fileSize = ((long)wIN32_FIND_DATA4.nFileSizeHigh << 32) | wIN32_FIND_DATA4.nFileSizeLow;
+                            string key = $"{Path.GetFileName(item3)} \u200E({GetStringFromKBSize(fileSize)})";
                             // The key holds the file name and the formatted size, so the sorted
                             // menu follows file name order. Two files with the same name and size
                             // text would throw on Add.

@@ -128,6 +128,7 @@ namespace EvteToSupport.Tests
         public void SelectUser(string user)
         {
             ListBox list = Get<ListBox>("FolderList");
+            list.SelectedIndex = -1;
             list.SelectedIndex = list.FindStringExact(user);
         }
 

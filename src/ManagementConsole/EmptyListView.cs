@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
 
 namespace Dorbefen.FlexProfiles.ManagementConsole
@@ -9,6 +10,18 @@ namespace Dorbefen.FlexProfiles.ManagementConsole
         private const int WM_PAINT = 0x000F;
 
         private string emptyText = string.Empty;
+
+        /// <summary>
+        /// Under Mono the rows are drawn by a child control that Mono keeps out of Controls; the
+        /// text is drawn on that control. On Windows there is none, and WM_PAINT draws it.
+        /// </summary>
+        public EmptyListView()
+        {
+            if (typeof(ListView).GetField("item_control", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(this) is Control rows)
+            {
+                rows.Paint += (sender, e) => DrawEmptyText(e.Graphics, rows.ClientRectangle);
+            }
+        }
 
         public string EmptyText
         {
@@ -40,13 +53,6 @@ namespace Dorbefen.FlexProfiles.ManagementConsole
                     DrawEmptyText(graphics, ClientRectangle);
                 }
             }
-        }
-
-        /// <summary>Under Mono the rows are drawn by a child control, which gets the text instead.</summary>
-        protected override void OnControlAdded(ControlEventArgs e)
-        {
-            base.OnControlAdded(e);
-            e.Control.Paint += (sender, args) => DrawEmptyText(args.Graphics, ((Control)sender).ClientRectangle);
         }
 
         private void DrawEmptyText(Graphics graphics, Rectangle bounds)
