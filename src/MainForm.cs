@@ -709,8 +709,7 @@ namespace Dorbefen.FlexProfiles.Support
 
         private void OnFileListMouseClick(object sender, MouseEventArgs e)
         {
-            // Old items are cleared on every click. menu2 is merged into the Restore submenu, so
-            // leftovers would pile up.
+            // Old items are cleared on every click, so leftovers do not pile up.
             menu.MenuItems.Clear();
             menu2.MenuItems.Clear();
             if (e.Button != MouseButtons.Right)
@@ -740,6 +739,7 @@ namespace Dorbefen.FlexProfiles.Support
             // With several items selected Reset is offered even if some archives are missing.
             menuItem2.Enabled = (flag || !flag2);
             menu.MenuItems.Add(menuItem2);
+            MenuItem menuItem4 = new MenuItem("Restore profile archive");
             if (flag2)
             {
                 using SafeLocalHandle safeLocalHandle = NativeMethods.LocalAlloc(NativeMethods.MEM_ATTRIBUTES.LMEM_ZEROINIT, Marshal.SizeOf(typeof(NativeMethods.WIN32_FIND_DATA)));
@@ -762,13 +762,11 @@ namespace Dorbefen.FlexProfiles.Support
                     // The backup path is carried in Name, and OnRestoreItemClick reads it from
                     // there.
                     menuItem3.Name = backup;
-                    menu2.MenuItems.Add(menuItem3);
+                    menuItem4.MenuItems.Add(menuItem3);
                 }
             }
 
-            MenuItem menuItem4 = new MenuItem("Restore profile archive");
-            menuItem4.Enabled = (menu2.MenuItems.Count > 0);
-            menuItem4.MergeMenu(menu2);
+            menuItem4.Enabled = (menuItem4.MenuItems.Count > 0);
             menu.MenuItems.Add(menuItem4);
             if (Settings.Default.AllowExploreManaged)
             {

@@ -2,7 +2,6 @@ using Dorbefen.FlexProfiles.ManagementConsole;
 using Dorbefen.FlexProfiles.Support;
 using Dorbefen.FlexProfiles.Support.Properties;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
@@ -27,8 +26,11 @@ namespace EvteToSupport.Tests
 
         private readonly HashSet<Form> seen = new HashSet<Form>();
 
-        /// <summary>Mono's Windows Forms keeps state per thread: every test runs on one UI thread.</summary>
-        private static readonly BlockingCollection<Action> Work = StartUiThread();
+        /// <summary>
+        /// Mono's Windows Forms keeps state per thread, and fires timers only under a message loop:
+        /// every test runs on one UI thread that runs one, as the program's does.
+        /// </summary>
+        private static readonly Control Ui = StartUiThread();
 
         private Harness()
         {
@@ -69,7 +71,7 @@ namespace EvteToSupport.Tests
             Exception error = null;
             using (ManualResetEventSlim done = new ManualResetEventSlim())
             {
-                Work.Add(() =>
+                Ui.BeginInvoke((Action)(() =>
                 {
                     try
                     {
@@ -86,7 +88,7 @@ namespace EvteToSupport.Tests
                     {
                         done.Set();
                     }
-                });
+                }));
                 done.Wait();
             }
 
@@ -166,20 +168,25 @@ namespace EvteToSupport.Tests
             Directory.Delete(Root, true);
         }
 
-        private static BlockingCollection<Action> StartUiThread()
+        private static Control StartUiThread()
         {
-            BlockingCollection<Action> work = new BlockingCollection<Action>();
-            Thread thread = new Thread(() =>
+            Control ui = null;
+            using (ManualResetEventSlim ready = new ManualResetEventSlim())
             {
-                foreach (Action action in work.GetConsumingEnumerable())
+                Thread thread = new Thread(() =>
                 {
-                    action();
-                }
-            });
-            thread.IsBackground = true;
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            return work;
+                    ui = new Control();
+                    ui.CreateControl();
+                    ready.Set();
+                    Application.Run();
+                });
+                thread.IsBackground = true;
+                thread.SetApartmentState(ApartmentState.STA);
+                thread.Start();
+                ready.Wait();
+            }
+
+            return ui;
         }
 
         private static void Copy(string from, string to)
