@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.IO.Compression;
 using System.Runtime.CompilerServices;
 
@@ -20,6 +21,23 @@ namespace Dorbefen.FlexProfiles.SelfSupport.Model
                 {
                     return false;
                 }
+            }
+        }
+
+        public static void Extract(string zip, string folder) => ZipFile.ExtractToDirectory(zip, folder);
+
+        /// <summary>The zip is written anew from the folder, then copied over the old one, which keeps its place.</summary>
+        public static void Create(string folder, string zip)
+        {
+            string temporary = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            try
+            {
+                ZipFile.CreateFromDirectory(folder, temporary);
+                File.Copy(temporary, zip, true);
+            }
+            finally
+            {
+                File.Delete(temporary);
             }
         }
 
