@@ -34,14 +34,8 @@ namespace EvteToSupport.Tests
 
         private Harness()
         {
-            string repository = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(repository, "stubs", "share")))
-            {
-                repository = Path.GetDirectoryName(repository);
-            }
-
             Root = Path.Combine(Path.GetTempPath(), "evteto-" + Guid.NewGuid().ToString("N"));
-            Copy(Path.Combine(repository, "stubs", "share"), Share);
+            Copy(Path.Combine(Repository, "stubs", "share"), Share);
             Environment.CurrentDirectory = Root;
             Settings loaded = (Settings)typeof(Settings).GetMethod("Load", Members).Invoke(null, new object[] { Path.Combine(Share, "Settings.xml") });
             foreach (PropertyInfo property in typeof(Settings).GetProperties(BindingFlags.Instance | BindingFlags.Public))
@@ -52,6 +46,8 @@ namespace EvteToSupport.Tests
             timer.Tick += OnTick;
             timer.Start();
         }
+
+        public static string Repository { get; } = FindRepository(AppDomain.CurrentDomain.BaseDirectory);
 
         public string Root { get; }
 
@@ -160,6 +156,23 @@ namespace EvteToSupport.Tests
             return last;
         }
 
+        /// <summary>Opens the list's context menu and runs choose once it shows.</summary>
+        public ContextMenu ShowContextMenu(Action<ContextMenu> choose = null)
+        {
+            ContextMenu menu = Get<ContextMenu>("menu");
+            System.Windows.Forms.Timer shown = new System.Windows.Forms.Timer { Interval = 100 };
+            shown.Tick += (sender, e) =>
+            {
+                // Mono's ContextMenu.Show tracks the menu until it closes, as a user's click would.
+                shown.Dispose();
+                typeof(ContextMenu).GetMethod("Hide", Members).Invoke(menu, null);
+                choose?.Invoke(menu);
+            };
+            shown.Start();
+            Call("OnFileListMouseClick", Files, new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0));
+            return menu;
+        }
+
         public void Dispose()
         {
             timer.Dispose();
@@ -167,6 +180,8 @@ namespace EvteToSupport.Tests
             Environment.CurrentDirectory = Path.GetTempPath();
             Directory.Delete(Root, true);
         }
+
+        private static string FindRepository(string folder) => Directory.Exists(Path.Combine(folder, "stubs", "share")) ? folder : FindRepository(Path.GetDirectoryName(folder));
 
         private static Control StartUiThread()
         {

@@ -63,15 +63,7 @@ namespace EvteToSupport.Tests
             {
                 Directory.Delete(Path.Combine(h.Share, "archives/hq/alice/Archives/Browser"), true);
                 Open(h).Select("Browser/Mozilla Firefox");
-                ContextMenu menu = h.Get<ContextMenu>("menu");
-                new Timer { Interval = 100, Enabled = true }.Tick += (sender, e) =>
-                {
-                    // Mono's ContextMenu.Show tracks the menu until it closes, as a user's click would.
-                    ((Timer)sender).Dispose();
-                    typeof(ContextMenu).GetMethod("Hide", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(menu, null);
-                    menu.MenuItems[2].MenuItems[0].PerformClick();
-                };
-                h.Call("OnFileListMouseClick", h.Files, new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0));
+                ContextMenu menu = h.ShowContextMenu(shown => shown.MenuItems[2].MenuItems[0].PerformClick());
                 Assert.Equal(new[] { "Edit profile archive", "Reset profile archive", "Restore profile archive", "Show profile archive in Windows Explorer" }, Texts(menu));
                 Assert.Equal("Successfully restored settings.", h.Messages[1]);
                 Assert.True(File.Exists(Path.Combine(h.Share, "archives/hq/alice/Archives/Browser/Firefox-Win10.zip")));
