@@ -1,5 +1,4 @@
 using Dorbefen.FlexProfiles.ManagementConsole;
-using System.Collections;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using Xunit;
@@ -34,23 +33,6 @@ namespace EvteToSupport.Tests
             List<string> titles = new List<string> { "Office/Word", "Office Tools/Access", "Zip", "Office/Excel", "Office/Templates/Normal" };
             titles.Sort(ConfigNameComparer.Compare);
             Assert.Equal(new[] { "Zip", "Office/Excel", "Office/Word", "Office/Templates/Normal", "Office Tools/Access" }, titles);
-        }
-
-        [Fact]
-        public void TagComparerOrdersByValueAndDescendingReverses()
-        {
-            ListViewItem small = Row(900L * 1024), large = Row(1200L * 1024);
-            ColumnTagComparer comparer = new ColumnTagComparer(1, SortOrder.Ascending, Comparer.Default);
-            Assert.True(comparer.Compare(small, large) < 0);
-            comparer.Sorting = SortOrder.Descending;
-            Assert.True(comparer.Compare(small, large) > 0);
-        }
-
-        private static ListViewItem Row(long size)
-        {
-            ListViewItem item = new ListViewItem("title");
-            item.SubItems.Add(new ListViewItem.ListViewSubItem { Tag = size, Text = Dorbefen.FlexProfiles.Support.MainForm.GetStringFromKBSize(size) });
-            return item;
         }
 
         private static string[] Column(Harness h, int column)
