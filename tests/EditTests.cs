@@ -44,7 +44,10 @@ namespace EvteToSupport.Tests
             Assert.Equal(before, after);
         }
 
-        /// <summary>Edits alice's Word archive (made corrupt when file is null) and presses the named button.</summary>
+        /// <summary>
+        /// Edits alice's Word archive (made corrupt when file is null): looks at the binary Data/cache.bin,
+        /// types text into file (typing marks the box modified) and presses the named button.
+        /// </summary>
         private static byte[] Edit(string file, string text, string button, out string[] messages, out byte[] after)
         {
             byte[] before = null, saved = null;
@@ -65,8 +68,11 @@ namespace EvteToSupport.Tests
                 h.OnDialog = editor =>
                 {
                     ListBox files = editor.Controls.OfType<ListBox>().Single();
+                    files.SelectedItem = "Data/cache.bin";
                     files.SelectedItem = file;
-                    editor.Controls.OfType<TextBox>().Single().Text = text;
+                    TextBox box = editor.Controls.OfType<TextBox>().Single();
+                    box.Text = text;
+                    box.Modified = true;
                     editor.Controls.OfType<Panel>().Single().Controls.OfType<Button>().Single(b => b.Text == button).PerformClick();
                 };
                 h.Call("OnEditItemClick", null, EventArgs.Empty);

@@ -66,8 +66,6 @@ namespace Dorbefen.FlexProfiles.SelfSupport.Model
 
             private string shown;
 
-            private string shownText;
-
             public Editor(string folder)
             {
                 this.folder = folder;
@@ -94,12 +92,13 @@ namespace Dorbefen.FlexProfiles.SelfSupport.Model
             {
                 Keep();
                 shown = file;
-                text.Text = shownText = changes.TryGetValue(file, out string changed) ? changed : File.ReadAllText(Path.Combine(folder, file));
+                text.Text = changes.TryGetValue(file, out string changed) ? changed : File.ReadAllText(Path.Combine(folder, file));
+                text.Modified = false;
             }
 
             private void Keep()
             {
-                if (shown != null && text.Text != shownText)
+                if (shown != null && text.Modified)
                 {
                     changes[shown] = text.Text;
                 }
