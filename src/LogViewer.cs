@@ -5,13 +5,11 @@ using System.Windows.Forms;
 
 namespace Dorbefen.FlexProfiles.Support
 {
-    /// <summary>
-    /// Shows a user's log read-only and lets the user switch between the user's logs. Forced debug
-    /// logging is turned on for the user by the marker file ForceDebugLogging.flag beside the log.
-    /// </summary>
+    // Shows a user's log read-only and lets the user switch between the user's logs. Forced debug
+    // logging is turned on for the user by the marker file ForceDebugLogging.flag beside the log.
     public class LogViewer : Form
     {
-        private const string DebugMarker = "ForceDebugLogging.flag";
+        private const string DEBUG_MARKER = "ForceDebugLogging.flag";
 
         private readonly string user;
 
@@ -30,7 +28,7 @@ namespace Dorbefen.FlexProfiles.Support
             top.Controls.AddRange(new Control[] { title, logs });
             if (allowForcedDebugLogging)
             {
-                string marker = Path.Combine(Path.GetDirectoryName(logPath), DebugMarker);
+                string marker = Path.Combine(Path.GetDirectoryName(logPath), DEBUG_MARKER);
                 CheckBox debug = new CheckBox { AutoSize = true, Text = "Force debug logging", Checked = File.Exists(marker), Margin = new Padding(12, 6, 3, 0) };
                 debug.CheckedChanged += (sender, e) =>
                 {
@@ -70,7 +68,7 @@ namespace Dorbefen.FlexProfiles.Support
             logs.Visible = true;
         }
 
-        /// <summary>The log is read while its writer may hold it open.</summary>
+        // The log is read while its writer may hold it open.
         private void ShowLog(string name, string path)
         {
             shownPath = path;

@@ -85,7 +85,7 @@ namespace Microsoft.Win32
 
 namespace Microsoft.Win32.SafeHandles
 {
-    /// <summary>Memory from LocalAlloc, freed by LocalFree.</summary>
+    // Memory from LocalAlloc, freed by LocalFree.
     public sealed class SafeLocalHandle : SafeHandleZeroOrMinusOneIsInvalid
     {
         private SafeLocalHandle()

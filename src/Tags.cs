@@ -1,6 +1,6 @@
 namespace Dorbefen.FlexProfiles.Support
 {
-    /// <summary>A user folder found under a configured profile archive path.</summary>
+    // A user folder found under a configured profile archive path.
     public class ProfileTag
     {
         public string Label { get; set; }
@@ -20,7 +20,7 @@ namespace Dorbefen.FlexProfiles.Support
         public int LogOffset { get; set; }
     }
 
-    /// <summary>One row of the application list.</summary>
+    // One row of the application list.
     public class ArchiveTag
     {
         public string ProfileArchive { get; set; }
@@ -34,7 +34,7 @@ namespace Dorbefen.FlexProfiles.Support
         public int BackupArchiveOffset { get; set; }
     }
 
-    /// <summary>The .ini on the configuration share that belongs to an archive.</summary>
+    // The .ini on the configuration share that belongs to an archive.
     public class ConfigTag
     {
         public string Config { get; set; }

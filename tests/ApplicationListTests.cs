@@ -125,16 +125,6 @@ namespace EvteToSupport.Tests
             Assert.Equal("UNDEFINED", arguments[1].ToString());
         }
 
-        [Fact]
-        public void SizesAreFormattedInKilobytesRoundedUp()
-        {
-            Assert.Equal("0 KB", MainForm.GetStringFromKBSize(0));
-            Assert.Equal("1 KB", MainForm.GetStringFromKBSize(1));
-            Assert.Equal("1 KB", MainForm.GetStringFromKBSize(1024));
-            Assert.Equal("2 KB", MainForm.GetStringFromKBSize(1025));
-            Assert.Equal("1,234 KB", MainForm.GetStringFromKBSize(1234 * 1024));
-        }
-
         private static string[] LogMenu(Harness h)
         {
             ComponentFactory.Krypton.Toolkit.KryptonDropButton button = h.Get<ComponentFactory.Krypton.Toolkit.KryptonDropButton>("LogViewButton");

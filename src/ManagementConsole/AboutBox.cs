@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 namespace Dorbefen.FlexProfiles.ManagementConsole
 {
-    /// <summary>The "About" entry of a window's system menu, and the dialog it opens.</summary>
+    // The "About" entry of a window's system menu, and the dialog it opens.
     public class AboutBox : Form
     {
         private const int WM_SYSCOMMAND = 0x0112;

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 namespace Dorbefen.FlexProfiles.ManagementConsole
 {
-    /// <summary>Orders list view rows by one column; Descending reverses the order.</summary>
+    // Orders list view rows by one column; Descending reverses the order.
     public abstract class ColumnComparer : IComparer
     {
         protected ColumnComparer(int column, SortOrder sorting)
@@ -58,10 +58,8 @@ namespace Dorbefen.FlexProfiles.ManagementConsole
         protected override int Compare(ListViewItem.ListViewSubItem x, ListViewItem.ListViewSubItem y) => comparer.Compare(x.Tag, y.Tag);
     }
 
-    /// <summary>
-    /// Orders titles such as "Office\Word" folder by folder, a folder's own titles before its
-    /// subfolders, then by name.
-    /// </summary>
+    // Orders titles such as "Office\Word" folder by folder, a folder's own titles before its
+    // subfolders, then by name.
     public static class ConfigNameComparer
     {
         private static readonly char[] Separators = { '\\', '/' };

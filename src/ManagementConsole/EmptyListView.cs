@@ -4,17 +4,15 @@ using System.Windows.Forms;
 
 namespace Dorbefen.FlexProfiles.ManagementConsole
 {
-    /// <summary>A list view that shows EmptyText in its client area while it has no rows.</summary>
+    // A list view that shows EmptyText in its client area while it has no rows.
     public class EmptyListView : ListView
     {
         private const int WM_PAINT = 0x000F;
 
         private string emptyText = string.Empty;
 
-        /// <summary>
-        /// Under Mono the rows are drawn by a child control that Mono keeps out of Controls; the
-        /// text is drawn on that control. On Windows there is none, and WM_PAINT draws it.
-        /// </summary>
+        // Under Mono the rows are drawn by a child control that Mono keeps out of Controls; the
+        // text is drawn on that control. On Windows there is none, and WM_PAINT draws it.
         public EmptyListView()
         {
             if (typeof(ListView).GetField("item_control", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(this) is Control rows)
@@ -33,10 +31,8 @@ namespace Dorbefen.FlexProfiles.ManagementConsole
             }
         }
 
-        /// <summary>
-        /// As the Windows list view does, the image list's handle is made with the list's, so images
-        /// added after that are copied at once and may be disposed by the caller.
-        /// </summary>
+        // As the Windows list view does, the image list's handle is made with the list's, so images
+        // added after that are copied at once and may be disposed by the caller.
         protected override void OnHandleCreated(System.EventArgs e)
         {
             base.OnHandleCreated(e);

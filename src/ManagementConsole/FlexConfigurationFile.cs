@@ -3,7 +3,7 @@ using System.IO;
 
 namespace Dorbefen.FlexProfiles.ManagementConsole.PredefinedSettings
 {
-    /// <summary>An application's .ini on the configuration share: Title and OsSpecific in [Settings].</summary>
+    // An application's .ini on the configuration share: Title and OsSpecific in [Settings].
     public class FlexConfigurationFile
     {
         public FlexConfigurationFile(string path)

@@ -9,15 +9,13 @@ using System.Text.RegularExpressions;
 
 namespace Dorbefen.FlexProfiles.ManagementConsole
 {
-    /// <summary>
-    /// Paths as segments, and folder and file names matched by Windows wildcards: '?' is one
-    /// character, '*' any run, the whole name is matched, in any case.
-    /// </summary>
+    // Paths as segments, and folder and file names matched by Windows wildcards: '?' is one
+    // character, '*' any run, the whole name is matched, in any case.
     public static class PathHelper
     {
         private static readonly char[] Separators = { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar };
 
-        /// <summary>The root, when there is one, is the first segment.</summary>
+        // The root, when there is one, is the first segment.
         public static string[] SplitPath(string path)
         {
             string root = Path.GetPathRoot(path);
@@ -35,11 +33,9 @@ namespace Dorbefen.FlexProfiles.ManagementConsole
 
         public static IEnumerable<string> GetMatchingFolders(string pattern) => GetMatches(pattern, Directory.EnumerateDirectories);
 
-        /// <summary>
-        /// The matching files in the pattern's folder and, when multiple, in its subfolders that
-        /// folderFilter lets in. Before a path is returned, its file's WIN32_FIND_DATA is written
-        /// into findData.
-        /// </summary>
+        // The matching files in the pattern's folder and, when multiple, in its subfolders that
+        // folderFilter lets in. Before a path is returned, its file's WIN32_FIND_DATA is written
+        // into findData.
         public static IEnumerable<string> GetMatchingFiles(string pattern, bool multiple, SafeLocalHandle findData, Predicate<string> folderFilter = null)
         {
             foreach (string file in GetMatches(pattern, Directory.EnumerateFiles))
@@ -80,7 +76,7 @@ namespace Dorbefen.FlexProfiles.ManagementConsole
 
         public static bool FileMatchingPatternExists(string pattern) => GetMatches(pattern, Directory.EnumerateFiles).GetEnumerator().MoveNext();
 
-        /// <summary>A null pattern or a missing folder matches nothing.</summary>
+        // A null pattern or a missing folder matches nothing.
         private static IEnumerable<string> GetMatches(string pattern, Func<string, IEnumerable<string>> enumerate)
         {
             string folder = pattern == null ? null : Path.GetDirectoryName(pattern);

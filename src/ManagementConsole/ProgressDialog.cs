@@ -4,10 +4,8 @@ using System.Windows.Forms;
 
 namespace Dorbefen.FlexProfiles.ManagementConsole
 {
-    /// <summary>
-    /// A description over a marquee bar. While the dialog is shown, TimerTick is raised every
-    /// Interval milliseconds until a handler sets Cancel.
-    /// </summary>
+    // A description over a marquee bar. While the dialog is shown, TimerTick is raised every
+    // Interval milliseconds until a handler sets Cancel.
     public class ProgressDialog : Form
     {
         private readonly Label description = new Label { AutoEllipsis = true, Location = new Point(12, 12), Size = new Size(336, 20) };
@@ -52,11 +50,9 @@ namespace Dorbefen.FlexProfiles.ManagementConsole
             set => timer.Interval = value;
         }
 
-        /// <summary>
-        /// Under Mono, a dialog disposed inside its own modal loop makes the next message box end at
-        /// once and leaves the loop running; a Dispose that arrives while the dialog is shown
-        /// therefore waits until ShowDialog returns.
-        /// </summary>
+        // Under Mono, a dialog disposed inside its own modal loop makes the next message box end at
+        // once and leaves the loop running; a Dispose that arrives while the dialog is shown
+        // therefore waits until ShowDialog returns.
         public new DialogResult ShowDialog(IWin32Window owner)
         {
             DialogResult result = base.ShowDialog(owner);

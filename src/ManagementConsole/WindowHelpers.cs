@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 namespace Dorbefen.FlexProfiles.ManagementConsole.WinFormHelpers
 {
-    /// <summary>The form is laid out for its font, so it grows with the display's text size.</summary>
+    // The form is laid out for its font, so it grows with the display's text size.
     public static class DPIHelper
     {
         public static void Configure(Form form)
@@ -25,7 +25,7 @@ namespace Dorbefen.FlexProfiles.ManagementConsole
     {
         private const int EM_SETCUEBANNER = 0x1501;
 
-        /// <summary>Edit controls draw the hint only when they are single-line.</summary>
+        // Edit controls draw the hint only when they are single-line.
         public static void SetCueBanner(Control control, string text, bool multiline)
         {
             if (!multiline)
@@ -49,7 +49,7 @@ namespace Dorbefen.FlexProfiles.ManagementConsole
 
         private const int HDF_SORTUP = 0x400;
 
-        /// <summary>Shows the sort arrow on the header of that column, and on no other.</summary>
+        // Shows the sort arrow on the header of that column, and on no other.
         public static void SetSortIcon(this ListView listView, int column, SortOrder order)
         {
             IntPtr header = NativeMethods.SendMessage(listView.Handle, LVM_GETHEADER, IntPtr.Zero, IntPtr.Zero);

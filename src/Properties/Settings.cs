@@ -5,10 +5,8 @@ using System.Xml.Linq;
 
 namespace Dorbefen.FlexProfiles.Support.Properties
 {
-    /// <summary>
-    /// The settings in Settings.xml beside the program: one element for each setting, and the
-    /// repeatable path elements with an optional label attribute. An absent setting is null or false.
-    /// </summary>
+    // The settings in Settings.xml beside the program: one element for each setting, and the
+    // repeatable path elements with an optional label attribute. An absent setting is null or false.
     public sealed class Settings
     {
         public static Settings Default { get; } = Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Settings.xml"));
@@ -21,7 +19,7 @@ namespace Dorbefen.FlexProfiles.Support.Properties
 
         public string ProfileConfigurationPathUnmanaged { get; set; }
 
-        /// <summary>Key: a path that holds the placeholder; value: its label, or null.</summary>
+        // Key: a path that holds the placeholder; value: its label, or null.
         public Hashtable ProfileArchivePath { get; set; }
 
         public Hashtable ProfileArchiveBackupPath { get; set; }

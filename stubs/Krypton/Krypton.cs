@@ -23,7 +23,7 @@ namespace ComponentFactory.Krypton.Toolkit
 
     public enum SeparatorStyle { LowProfile }
 
-    /// <summary>A background colour that is applied to its control.</summary>
+    // A background colour that is applied to its control.
     public class PaletteBack
     {
         private readonly Control owner;
@@ -59,7 +59,7 @@ namespace ComponentFactory.Krypton.Toolkit
         public Image ImageCheckedTracking { get; set; }
     }
 
-    /// <summary>The content of a button or label; Text and Image are those of the control.</summary>
+    // The content of a button or label; Text and Image are those of the control.
     public class ContentValues
     {
         private readonly ButtonBase button;
@@ -120,7 +120,7 @@ namespace ComponentFactory.Krypton.Toolkit
         }
     }
 
-    /// <summary>Each side holds a Krypton panel that fills it.</summary>
+    // Each side holds a Krypton panel that fills it.
     public class KryptonSplitContainer : SplitContainer
     {
         public KryptonSplitContainer()
@@ -163,7 +163,7 @@ namespace ComponentFactory.Krypton.Toolkit
     {
     }
 
-    /// <summary>A click raises DropDown, then shows the KryptonContextMenu below the button.</summary>
+    // A click raises DropDown, then shows the KryptonContextMenu below the button.
     public class KryptonDropButton : KryptonButton
     {
         private readonly ContextMenuStrip strip = new ContextMenuStrip();
@@ -230,10 +230,8 @@ namespace ComponentFactory.Krypton.Toolkit
 
         public PaletteMode PaletteMode { get; set; }
 
-        /// <summary>
-        /// Enter validates the box and presses the form's accept button without moving the focus,
-        /// as on Windows; Mono's form would move the focus to the button first.
-        /// </summary>
+        // Enter validates the box and presses the form's accept button without moving the focus,
+        // as on Windows; Mono's form would move the focus to the button first.
         protected override bool ProcessDialogKey(Keys keyData)
         {
             Form form = FindForm();
@@ -267,7 +265,7 @@ namespace ComponentFactory.Krypton.Toolkit
         public PaletteMode PaletteMode { get; set; }
     }
 
-    /// <summary>Items are shown, and sorted, by their ShortText.</summary>
+    // Items are shown, and sorted, by their ShortText.
     public class KryptonListBox : ListBox
     {
         public PaletteBackStyle BackStyle { get; set; }

@@ -5,10 +5,10 @@ using System.Runtime.CompilerServices;
 
 namespace Dorbefen.FlexProfiles.SelfSupport.Model
 {
-    /// <summary>The zip calls of ProfileArchive, through System.IO.Compression.</summary>
+    // The zip calls of ProfileArchive, through System.IO.Compression.
     public static class FlexZip
     {
-        /// <summary>True when the zip library loads.</summary>
+        // True when the zip library loads.
         public static bool CanZip
         {
             get
@@ -26,7 +26,7 @@ namespace Dorbefen.FlexProfiles.SelfSupport.Model
 
         public static void Extract(string zip, string folder) => ZipFile.ExtractToDirectory(zip, folder);
 
-        /// <summary>The zip is written anew from the folder, then copied over the old one, which keeps its place.</summary>
+        // The zip is written anew from the folder, then copied over the old one, which keeps its place.
         public static void Create(string folder, string zip)
         {
             string temporary = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());

@@ -7,7 +7,7 @@ using System.Windows.Forms;
 
 namespace Dorbefen.FlexProfiles.SelfSupport.Model
 {
-    /// <summary>A working copy of a profile archive that the user edits and saves back.</summary>
+    // A working copy of a profile archive that the user edits and saves back.
     public class ProfileArchive : IDisposable
     {
         private readonly string archive;
@@ -19,7 +19,7 @@ namespace Dorbefen.FlexProfiles.SelfSupport.Model
             this.archive = archive;
         }
 
-        /// <summary>Unpacks the working copy; false, with the reason shown, when it cannot.</summary>
+        // Unpacks the working copy; false, with the reason shown, when it cannot.
         public bool Expand()
         {
             try
@@ -34,7 +34,7 @@ namespace Dorbefen.FlexProfiles.SelfSupport.Model
             }
         }
 
-        /// <summary>True when the user saves the changes.</summary>
+        // True when the user saves the changes.
         public bool Edit()
         {
             using (Editor editor = new Editor(folder))
@@ -53,7 +53,7 @@ namespace Dorbefen.FlexProfiles.SelfSupport.Model
             }
         }
 
-        /// <summary>The archive's files listed, the chosen one's text editable; OK writes the changed files.</summary>
+        // The archive's files listed, the chosen one's text editable; OK writes the changed files.
         private sealed class Editor : Form
         {
             private readonly string folder;
@@ -104,7 +104,7 @@ namespace Dorbefen.FlexProfiles.SelfSupport.Model
                 }
             }
 
-            /// <summary>Each changed file keeps the encoding it was read in.</summary>
+            // Each changed file keeps the encoding it was read in.
             private void Write()
             {
                 Keep();
