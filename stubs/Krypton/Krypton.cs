@@ -81,8 +81,14 @@ namespace ComponentFactory.Krypton.Toolkit
             get => button?.Image ?? label.Image;
             set
             {
-                if (button != null) button.Image = value;
-                else label.Image = value;
+                if (button != null)
+                {
+                    button.Image = value;
+                }
+                else
+                {
+                    label.Image = value;
+                }
             }
         }
 
