@@ -9,7 +9,7 @@ namespace EvteToSupport.Tests
 {
     public class EditTests
     {
-        private const string Word = "archives/hq/alice/Archives/Office/Word.zip";
+        private const string WORD_ARCHIVE = "archives/hq/alice/Archives/Office/Word.zip";
 
         [Fact]
         public void EditingChangesOneFileAndKeepsTheOthers()
@@ -44,17 +44,15 @@ namespace EvteToSupport.Tests
             Assert.Equal(before, after);
         }
 
-        /// <summary>
-        /// Edits alice's Word archive (made corrupt when file is null): looks at the binary Data/cache.bin,
-        /// types text into file (typing marks the box modified) and presses the named button.
-        /// </summary>
+        // Edits alice's Word archive (made corrupt when file is null): looks at the binary Data/cache.bin,
+        // types text into file (typing marks the box modified) and presses the named button.
         private static byte[] Edit(string file, string text, string button, out string[] messages, out byte[] after)
         {
             byte[] before = null, saved = null;
             string[] shown = null;
             Harness.Run(h =>
             {
-                string archive = Path.Combine(h.Share, Word);
+                string archive = Path.Combine(h.Share, WORD_ARCHIVE);
                 if (file == null)
                 {
                     File.WriteAllText(archive, "not a zip");

@@ -13,23 +13,19 @@ using System.Windows.Forms;
 
 namespace EvteToSupport.Tests
 {
-    /// <summary>
-    /// The main window on a copy of stubs/share with its settings, on a thread of its own. Message
-    /// boxes are answered with Answer (OK where that is the only button) and their texts kept;
-    /// other dialogs are handed to OnDialog.
-    /// </summary>
+    // The main window on a copy of stubs/share with its settings, on a thread of its own. Message
+    // boxes are answered with Answer (OK where that is the only button) and their texts kept;
+    // other dialogs are handed to OnDialog.
     internal sealed class Harness : IDisposable
     {
-        private const BindingFlags Members = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
+        private const BindingFlags ALL_MEMBERS = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
 
         private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
 
         private readonly HashSet<Form> seen = new HashSet<Form>();
 
-        /// <summary>
-        /// Mono's Windows Forms keeps state per thread, and fires timers only under a message loop:
-        /// every test runs on one UI thread that runs one, as the program's does.
-        /// </summary>
+        // Mono's Windows Forms keeps state per thread, and fires timers only under a message loop:
+        // every test runs on one UI thread that runs one, as the program's does.
         private static readonly Control Ui = StartUiThread();
 
         private Harness()
@@ -37,7 +33,7 @@ namespace EvteToSupport.Tests
             Root = Path.Combine(Path.GetTempPath(), "evteto-" + Guid.NewGuid().ToString("N"));
             Copy(Path.Combine(Repository, "stubs", "share"), Share);
             Environment.CurrentDirectory = Root;
-            Settings loaded = (Settings)typeof(Settings).GetMethod("Load", Members).Invoke(null, new object[] { Path.Combine(Share, "Settings.xml") });
+            Settings loaded = (Settings)typeof(Settings).GetMethod("Load", ALL_MEMBERS).Invoke(null, new object[] { Path.Combine(Share, "Settings.xml") });
             foreach (PropertyInfo property in typeof(Settings).GetProperties(BindingFlags.Instance | BindingFlags.Public))
             {
                 property.SetValue(Settings.Default, property.GetValue(loaded));
@@ -51,7 +47,7 @@ namespace EvteToSupport.Tests
 
         public string Root { get; }
 
-        /// <summary>The copy of stubs/share, where the settings' relative paths lead.</summary>
+        // The copy of stubs/share, where the settings' relative paths lead.
         public string Share => Path.Combine(Root, "stubs", "share");
 
         public MainForm Form { get; private set; }
@@ -102,9 +98,9 @@ namespace EvteToSupport.Tests
             return Form;
         }
 
-        public T Get<T>(string field) => (T)typeof(MainForm).GetField(field, Members).GetValue(Form);
+        public T Get<T>(string field) => (T)typeof(MainForm).GetField(field, ALL_MEMBERS).GetValue(Form);
 
-        public object Call(string method, params object[] arguments) => typeof(MainForm).GetMethod(method, Members).Invoke(Form, arguments);
+        public object Call(string method, params object[] arguments) => typeof(MainForm).GetMethod(method, ALL_MEMBERS).Invoke(Form, arguments);
 
         public void Search(string text)
         {
@@ -132,7 +128,7 @@ namespace EvteToSupport.Tests
 
         public EmptyListView Files => Get<EmptyListView>("FileList");
 
-        /// <summary>The rows as "title|size|backup size|OS".</summary>
+        // The rows as "title|size|backup size|OS".
         public List<string> Rows()
         {
             List<string> rows = new List<string>();
@@ -156,7 +152,7 @@ namespace EvteToSupport.Tests
             return last;
         }
 
-        /// <summary>Opens the list's context menu and runs choose once it shows.</summary>
+        // Opens the list's context menu and runs choose once it shows.
         public ContextMenu ShowContextMenu(Action<ContextMenu> choose = null)
         {
             ContextMenu menu = Get<ContextMenu>("menu");
@@ -165,7 +161,7 @@ namespace EvteToSupport.Tests
             {
                 // Mono's ContextMenu.Show tracks the menu until it closes, as a user's click would.
                 shown.Dispose();
-                typeof(ContextMenu).GetMethod("Hide", Members).Invoke(menu, null);
+                typeof(ContextMenu).GetMethod("Hide", ALL_MEMBERS).Invoke(menu, null);
                 choose?.Invoke(menu);
             };
             shown.Start();
@@ -230,8 +226,8 @@ namespace EvteToSupport.Tests
                 Type type = form.GetType();
                 if (type.Name == "MessageBoxForm")
                 {
-                    Messages.Add((string)type.GetField("msgbox_text", Members).GetValue(form));
-                    form.DialogResult = (MessageBoxButtons)type.GetField("msgbox_buttons", Members).GetValue(form) == MessageBoxButtons.OK ? DialogResult.OK : Answer;
+                    Messages.Add((string)type.GetField("msgbox_text", ALL_MEMBERS).GetValue(form));
+                    form.DialogResult = (MessageBoxButtons)type.GetField("msgbox_buttons", ALL_MEMBERS).GetValue(form) == MessageBoxButtons.OK ? DialogResult.OK : Answer;
                 }
                 else
                 {

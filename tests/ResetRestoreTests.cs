@@ -11,9 +11,9 @@ namespace EvteToSupport.Tests
 {
     public class ResetRestoreTests
     {
-        private const string Word = "archives/hq/alice/Archives/Office/Word.zip";
+        private const string WORD_ARCHIVE = "archives/hq/alice/Archives/Office/Word.zip";
 
-        private const string December = "backups/hq/alice/Office/Word 2026-12-01 170000.zip";
+        private const string DECEMBER_BACKUP = "backups/hq/alice/Office/Word 2026-12-01 170000.zip";
 
         [Fact]
         public void ResetDeletesTheSelectedArchivesAndWritesTheirFlags()
@@ -24,8 +24,8 @@ namespace EvteToSupport.Tests
                 h.Call("OnResetButtonClick", null, EventArgs.Empty);
                 Assert.Contains("reset 'Office/Microsoft Word' to the default configuration", h.Messages[0]);
                 Assert.Equal("Successfully reset settings to default.", h.Messages[1]);
-                Assert.False(File.Exists(Path.Combine(h.Share, Word)));
-                Assert.Equal("# This file is used by EvteTo DEM - DO NOT REMOVE\n", File.ReadAllText(Path.Combine(h.Share, Word + ".flag")));
+                Assert.False(File.Exists(Path.Combine(h.Share, WORD_ARCHIVE)));
+                Assert.Equal("# This file is used by EvteTo DEM - DO NOT REMOVE\n", File.ReadAllText(Path.Combine(h.Share, WORD_ARCHIVE + ".flag")));
                 Assert.Contains(h.Rows(), row => row.StartsWith("Office/Microsoft Word||8 KB"));
                 Message message = default;
                 h.Call("ProcessCmdKey", message, Keys.Control | Keys.A);
@@ -49,8 +49,8 @@ namespace EvteToSupport.Tests
                 Assert.Equal(new DateTime(2026, 12, 1, 17, 0, 0).ToLongDateString() + " " + new DateTime(2026, 12, 1, 17, 0, 0).ToLongTimeString() + " \u200E(5 KB)", items[1].Text);
                 items[1].PerformClick();
                 Assert.Equal("Successfully restored settings.", h.Messages[1]);
-                FileInfo archive = new FileInfo(Path.Combine(h.Share, Word));
-                Assert.Equal(File.ReadAllBytes(Path.Combine(h.Share, December)), File.ReadAllBytes(archive.FullName));
+                FileInfo archive = new FileInfo(Path.Combine(h.Share, WORD_ARCHIVE));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(h.Share, DECEMBER_BACKUP)), File.ReadAllBytes(archive.FullName));
                 Assert.True(DateTime.Now - archive.LastWriteTime < TimeSpan.FromMinutes(1));
                 Assert.True(File.Exists(archive.FullName + ".flag"));
             });
@@ -77,17 +77,17 @@ namespace EvteToSupport.Tests
             {
                 Settings.Default.OwnershipWorkaroundManaged = true;
                 Open(h).Select("Office/Microsoft Word");
-                byte[] old = File.ReadAllBytes(Path.Combine(h.Share, Word));
+                byte[] old = File.ReadAllBytes(Path.Combine(h.Share, WORD_ARCHIVE));
                 h.Call("OnResetButtonClick", null, EventArgs.Empty);
-                Assert.Equal(old, File.ReadAllBytes(Path.Combine(h.Share, Word + ".flag")));
+                Assert.Equal(old, File.ReadAllBytes(Path.Combine(h.Share, WORD_ARCHIVE + ".flag")));
                 h.Select("Office/Microsoft Word");
-                h.Call("PerformProfileArchiveRestore", Path.Combine(h.Share, December));
+                h.Call("PerformProfileArchiveRestore", Path.Combine(h.Share, DECEMBER_BACKUP));
                 Assert.Contains("Restoring from a profile archive backup is only possible if the profile archive itself exists.", h.Messages[3]);
-                File.WriteAllText(Path.Combine(h.Share, Word), "current");
+                File.WriteAllText(Path.Combine(h.Share, WORD_ARCHIVE), "current");
                 h.Select("Office/Microsoft Word");
-                h.Call("PerformProfileArchiveRestore", Path.Combine(h.Share, December));
-                Assert.False(File.Exists(Path.Combine(h.Share, December)));
-                Assert.Equal("current", File.ReadAllText(Path.Combine(h.Share, Word + ".flag")));
+                h.Call("PerformProfileArchiveRestore", Path.Combine(h.Share, DECEMBER_BACKUP));
+                Assert.False(File.Exists(Path.Combine(h.Share, DECEMBER_BACKUP)));
+                Assert.Equal("current", File.ReadAllText(Path.Combine(h.Share, WORD_ARCHIVE + ".flag")));
             });
         }
 
@@ -99,10 +99,10 @@ namespace EvteToSupport.Tests
                 Open(h).Select("Office/Microsoft Word");
                 h.Answer = DialogResult.No;
                 h.Call("OnResetButtonClick", null, EventArgs.Empty);
-                h.Call("PerformProfileArchiveRestore", Path.Combine(h.Share, December));
+                h.Call("PerformProfileArchiveRestore", Path.Combine(h.Share, DECEMBER_BACKUP));
                 Assert.Equal(2, h.Messages.Count);
-                Assert.True(File.Exists(Path.Combine(h.Share, Word)));
-                Assert.False(File.Exists(Path.Combine(h.Share, Word + ".flag")));
+                Assert.True(File.Exists(Path.Combine(h.Share, WORD_ARCHIVE)));
+                Assert.False(File.Exists(Path.Combine(h.Share, WORD_ARCHIVE + ".flag")));
             });
         }
 

@@ -1,15 +1,15 @@
-/* Stand-in for the Windows API functions that Microsoft.Win32.NativeMethods and SafeNativeMethods
- * declare, so that the program runs under Mono on Linux. It is built into libshlwapi.so,
- * libkernel32.so, libshell32.so and libuser32.so (src/EvteToSupport.csproj), where Mono looks for
- * shlwapi.dll, kernel32.dll, shell32.dll and user32.dll. Strings are UTF-16, as CharSet.Unicode
- * marshals them. On Windows none of this is used. */
+// Stand-in for the Windows API functions that Microsoft.Win32.NativeMethods and SafeNativeMethods
+// declare, so that the program runs under Mono on Linux. It is built into libshlwapi.so,
+// libkernel32.so, libshell32.so and libuser32.so (src/EvteToSupport.csproj), where Mono looks for
+// shlwapi.dll, kernel32.dll, shell32.dll and user32.dll. Strings are UTF-16, as CharSet.Unicode
+// marshals them. On Windows none of this is used.
 #include <dlfcn.h>
 #include <stdint.h>
 #include <stdlib.h>
 
 typedef uint16_t WCHAR;
 
-/* shlwapi: the size in kilobytes, rounded up, with thousands separators: "1,234 KB". */
+// shlwapi: the size in kilobytes, rounded up, with thousands separators: "1,234 KB".
 WCHAR *StrFormatKBSizeW(long long size, WCHAR *buffer, unsigned int length)
 {
     char digits[32];
@@ -19,12 +19,14 @@ WCHAR *StrFormatKBSizeW(long long size, WCHAR *buffer, unsigned int length)
         digits[count++] = (char)('0' + kb % 10);
         kb /= 10;
     } while (kb > 0);
-    if ((unsigned int)(count + (count - 1) / 3 + 4) > length)
+    if ((unsigned int)(count + (count - 1) / 3 + 4) > length) {
         return NULL;
+    }
     for (i = count - 1; i >= 0; i--) {
         buffer[j++] = (WCHAR)digits[i];
-        if (i > 0 && i % 3 == 0)
+        if (i > 0 && i % 3 == 0) {
             buffer[j++] = ',';
+        }
     }
     buffer[j++] = ' ';
     buffer[j++] = 'K';
@@ -33,7 +35,7 @@ WCHAR *StrFormatKBSizeW(long long size, WCHAR *buffer, unsigned int length)
     return buffer;
 }
 
-/* kernel32: LMEM_ZEROINIT (0x40) asks for zeroed memory. */
+// kernel32: LMEM_ZEROINIT (0x40) asks for zeroed memory.
 void *LocalAlloc(unsigned int flags, size_t bytes)
 {
     return (flags & 0x40) ? calloc(1, bytes ? bytes : 1) : malloc(bytes ? bytes : 1);
@@ -45,7 +47,7 @@ void *LocalFree(void *memory)
     return NULL;
 }
 
-/* shell32: a blank 16x16 icon, as a libgdiplus bitmap that Mono's Icon.FromHandle accepts. */
+// shell32: a blank 16x16 icon, as a libgdiplus bitmap that Mono's Icon.FromHandle accepts.
 void *ExtractAssociatedIconW(void *instance, const WCHAR *path, uint16_t *index)
 {
     typedef int (*create_bitmap)(int, int, int, int, void *, void **);
@@ -55,13 +57,15 @@ void *ExtractAssociatedIconW(void *instance, const WCHAR *path, uint16_t *index)
     (void)instance;
     (void)path;
     (void)index;
-    if (create == NULL || create(16, 16, 0, 0x26200A /* PixelFormat32bppARGB */, NULL, &bitmap) != 0)
+    // 0x26200A is PixelFormat32bppARGB.
+    if (create == NULL || create(16, 16, 0, 0x26200A, NULL, &bitmap) != 0) {
         return NULL;
+    }
     return bitmap;
 }
 
-/* user32: Mono's X11 windows take no Windows messages and have no system menu, so these change
- * nothing: messages are answered with 0 and there is no system menu to add to. */
+// user32: Mono's X11 windows take no Windows messages and have no system menu, so these change
+// nothing: messages are answered with 0 and there is no system menu to add to.
 intptr_t SendMessageW(void *window, unsigned int message, void *wparam, void *lparam)
 {
     (void)window;
