@@ -521,9 +521,12 @@ namespace Dorbefen.FlexProfiles.Support
                     fileSecurity = fileInfo.GetAccessControl(AccessControlSections.Access);
                 }
 
-                // The archive is deleted before the copy, because File.Copy without overwrite
-                // fails when the target exists.
-                fileInfo.Delete();
+                // On a reset the archive is deleted. A restore copies the backup over it further
+                // down, so the archive stays when the backup cannot be copied.
+                if (string.IsNullOrEmpty(backup))
+                {
+                    fileInfo.Delete();
+                }
             }
             else
             {
@@ -538,7 +541,7 @@ namespace Dorbefen.FlexProfiles.Support
                     fileSecurity = File.GetAccessControl(backup, AccessControlSections.Access);
                 }
 
-                File.Copy(backup, archive);
+                File.Copy(backup, archive, overwrite: true);
                 // The copy keeps the backup's old timestamp. Setting it to now marks the restored
                 // archive as the newest.
                 File.SetLastWriteTime(archive, DateTime.Now);
@@ -579,8 +582,18 @@ namespace Dorbefen.FlexProfiles.Support
             if (!string.IsNullOrEmpty(backup))
             {
                 // The backup is moved rather than copied, so the restored backup is gone from the
-                // backup folder afterwards.
-                File.Move(backup, archive);
+                // backup folder afterwards. When it cannot be moved, the current archive is moved
+                // back from the flag file.
+                try
+                {
+                    File.Move(backup, archive);
+                }
+                catch
+                {
+                    File.Move(text, archive);
+                    throw;
+                }
+
                 File.SetLastWriteTime(archive, DateTime.Now);
             }
         }
@@ -597,7 +610,8 @@ namespace Dorbefen.FlexProfiles.Support
             }
             catch (Exception ex)
             {
-                MessageBox.Show(this, string.Format("Error copying NTFS permissions:\r\n\r\n{0}", ex.Message), Text, MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                // This runs on a background worker, whose completion shows the error as a failure.
+                throw new InvalidOperationException(string.Format("Error copying NTFS permissions:\r\n\r\n{0}", ex.Message), ex);
             }
         }
 
@@ -1662,7 +1676,8 @@ namespace Dorbefen.FlexProfiles.Support
 
         private void InitializeComponent()
         {
-            components = new System.ComponentModel.Container();
+            // The constructor's container already holds the context menus, so it is kept.
+            components ??= new System.ComponentModel.Container();
             ErrorProvider = new ErrorProvider(components);
             IconList = new ImageList(components);
             SplitContainer = new KryptonSplitContainer();
