@@ -338,7 +338,7 @@ namespace Dorbefen.FlexProfiles.Support
             // Refresh clears the cache.
             if (!cache.ContainsKey(archive))
             {
-                string path = Path.Combine(ConfigPath, "general");
+                string path = Path.Combine(ConfigPath, PATH_GENERAL);
                 ConfigTag configTag = null;
                 try
                 {
@@ -397,12 +397,12 @@ namespace Dorbefen.FlexProfiles.Support
             failed = false;
             // Backup timestamps have the form "yyyy-MM-dd HHmmss". The form with a literal
             // "999999" time is shown as a date without a time.
-            if (DateTime.TryParseExact(datetime, "yyyy-MM-dd HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var result))
+            if (DateTime.TryParseExact(datetime, PARSE_FORMAT_DATETIME, CultureInfo.InvariantCulture, DateTimeStyles.None, out var result))
             {
                 return result.ToLongDateString() + " " + result.ToLongTimeString();
             }
 
-            if (DateTime.TryParseExact(datetime, "yyyy-MM-dd 999999", CultureInfo.InvariantCulture, DateTimeStyles.None, out result))
+            if (DateTime.TryParseExact(datetime, PARSE_FORMAT_DATE, CultureInfo.InvariantCulture, DateTimeStyles.None, out result))
             {
                 return result.ToLongDateString();
             }
@@ -763,7 +763,7 @@ namespace Dorbefen.FlexProfiles.Support
                     string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(backup);
                     // The last 18 characters of the name hold " yyyy-MM-dd HHmmss". Names that do
                     // not parse are left out.
-                    string time = GetStringFromDateTime(fileNameWithoutExtension.Substring(fileNameWithoutExtension.Length - " ????-??-?? ??????".Length).Trim(), out var failed);
+                    string time = GetStringFromDateTime(fileNameWithoutExtension.Substring(fileNameWithoutExtension.Length - WILDCARD_DATETIME.Length).Trim(), out var failed);
                     if (failed)
                     {
                         continue;
@@ -933,7 +933,7 @@ namespace Dorbefen.FlexProfiles.Support
                 {
                     NativeMethods.WIN32_FIND_DATA wIN32_FIND_DATA = (NativeMethods.WIN32_FIND_DATA)Marshal.PtrToStructure(safeLocalHandle.DangerousGetHandle(), typeof(NativeMethods.WIN32_FIND_DATA));
                     string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(backupArchive);
-                    string time = GetStringFromDateTime(fileNameWithoutExtension.Substring(fileNameWithoutExtension.Length - " ????-??-?? ??????".Length).Trim(), out var failed);
+                    string time = GetStringFromDateTime(fileNameWithoutExtension.Substring(fileNameWithoutExtension.Length - WILDCARD_DATETIME.Length).Trim(), out var failed);
                     if (failed)
                     {
                         continue;
@@ -1124,7 +1124,7 @@ namespace Dorbefen.FlexProfiles.Support
             string text2 = $"'{listViewItem.Text}'";
             string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(backup);
             // The timestamp is taken from the backup name, as in the menu builders.
-            string text3 = fileNameWithoutExtension.Substring(fileNameWithoutExtension.Length - " ????-??-?? ??????".Length).Trim();
+            string text3 = fileNameWithoutExtension.Substring(fileNameWithoutExtension.Length - WILDCARD_DATETIME.Length).Trim();
             text3 = GetStringFromDateTime(text3, out var _);
             if (MessageBox.Show(this, $"Do you want to restore the {text2} settings from a backup?\r\n\r\nThe current settings will be replaced by the settings that were saved on {text3}.", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
             {
@@ -1198,7 +1198,7 @@ namespace Dorbefen.FlexProfiles.Support
                         // Two kinds of path are skipped: anything at the backup path, which may
                         // sit inside the archive folder, and a folder named FlexRepository that
                         // sits directly in the archive folder. Both compare case-insensitively.
-                        foreach (string matchingFile in PathHelper.GetMatchingFiles(Path.Combine(tag.ProfileArchivePath, "?*.zip"), multiple: true, safeLocalHandle, (string path) => (tag.ProfileArchiveBackupPath == null || string.Compare(path, tag.ProfileArchiveBackupPath, true) != 0) && (string.Compare(Path.GetFileName(path), "FlexRepository", true) != 0 || string.Compare(Path.GetDirectoryName(path), tag.ProfileArchivePath, true) != 0)))
+                        foreach (string matchingFile in PathHelper.GetMatchingFiles(Path.Combine(tag.ProfileArchivePath, WILDCARD_ANY_ZIP), multiple: true, safeLocalHandle, (string path) => (tag.ProfileArchiveBackupPath == null || string.Compare(path, tag.ProfileArchiveBackupPath, true) != 0) && (string.Compare(Path.GetFileName(path), "FlexRepository", true) != 0 || string.Compare(Path.GetDirectoryName(path), tag.ProfileArchivePath, true) != 0)))
                         {
                             Version version;
                             // Slicing off ProfileArchiveOffset segments leaves the path relative
@@ -1266,7 +1266,7 @@ namespace Dorbefen.FlexProfiles.Support
                         // The pattern requires at least one name character, then a space, a
                         // 10-character date and a 6-character time, for example "Word 2024-01-31
                         // 142530.zip".
-                        foreach (string matchingFile2 in PathHelper.GetMatchingFiles(Path.Combine(tag.ProfileArchiveBackupPath, "?* ????-??-?? ??????.zip"), multiple: true, safeLocalHandle2))
+                        foreach (string matchingFile2 in PathHelper.GetMatchingFiles(Path.Combine(tag.ProfileArchiveBackupPath, WILDCARD_ANY_BACKUP_ZIP), multiple: true, safeLocalHandle2))
                         {
                             string[] pathParts = PathHelper.SplitPath(matchingFile2);
                             int lastIndex = pathParts.Length - 1;
@@ -1274,7 +1274,7 @@ namespace Dorbefen.FlexProfiles.Support
                             // The 18-character timestamp suffix is cut off and ".zip" is added
                             // back. This makes the path comparable to the live archive name, so
                             // "Word-Win10 2024-01-31 142530.zip" becomes "Word-Win10.zip".
-                            pathParts[lastIndex] = fileNameWithoutExtension.Substring(0, fileNameWithoutExtension.Length - " ????-??-?? ??????".Length) + ".zip";
+                            pathParts[lastIndex] = fileNameWithoutExtension.Substring(0, fileNameWithoutExtension.Length - WILDCARD_DATETIME.Length) + ".zip";
                             string path4 = PathHelper.CombinePath(pathParts.Slice(tag.ProfileArchiveBackupOffset));
                             Version version2;
                             string path5 = StripVersionSuffix(path4, out version2);
@@ -1349,7 +1349,7 @@ namespace Dorbefen.FlexProfiles.Support
                                 // The timestamp is put back as wildcards, so BackupArchive matches
                                 // every dated backup of this archive. It is used later to enable
                                 // Restore and to list the restore choices.
-                                archiveTag.BackupArchive = PathHelper.CombinePath(new string[] { Path.GetDirectoryName(matchingFile2), $"{fileNameWithoutExtension.Substring(0, fileNameWithoutExtension.Length - " ????-??-?? ??????".Length)}{" ????-??-?? ??????"}{".zip"}" });
+                                archiveTag.BackupArchive = PathHelper.CombinePath(new string[] { Path.GetDirectoryName(matchingFile2), $"{fileNameWithoutExtension.Substring(0, fileNameWithoutExtension.Length - WILDCARD_DATETIME.Length)}{WILDCARD_DATETIME}.zip" });
                                 archiveTag.BackupArchiveOffset = tag.ProfileArchiveBackupOffset;
                             }
                         }
@@ -1367,7 +1367,7 @@ namespace Dorbefen.FlexProfiles.Support
                         using SafeLocalHandle safeLocalHandle4 = NativeMethods.LocalAlloc(NativeMethods.MEM_ATTRIBUTES.LMEM_ZEROINIT, Marshal.SizeOf(typeof(NativeMethods.WIN32_FIND_DATA)));
                         // Status logs of the sync tool are listed next to the configured log
                         // pattern, from the same folder.
-                        string path6 = Path.Combine(Path.GetDirectoryName(tag.LogPath), "FlexSyncToolStatus-*.log");
+                        string path6 = Path.Combine(Path.GetDirectoryName(tag.LogPath), WILDCARD_ANY_SYNC_LOG);
                         // Both enumerations share one find-data buffer. This works because each
                         // size is read before the enumerator moves on.
                         foreach (string item3 in PathHelper.GetMatchingFiles(tag.LogPath, multiple: false, safeLocalHandle4).Concat(PathHelper.GetMatchingFiles(path6, multiple: false, safeLocalHandle4)))
@@ -1503,7 +1503,7 @@ namespace Dorbefen.FlexProfiles.Support
                     // initially.
                     if (!Settings.Default.DisallowAllLabelsManaged)
                     {
-                        LabelCombo.Items.Add("<ALL>");
+                        LabelCombo.Items.Add(LABEL_DEFAULT);
                     }
 
                     arrayList.Sort(StringComparer.CurrentCulture);
@@ -1526,11 +1526,11 @@ namespace Dorbefen.FlexProfiles.Support
             FolderList.SelectedIndex = -1;
             FolderList.Items.Clear();
             FolderList.EndUpdate();
-            string label = LabelCombo.SelectedItem as string ?? "<ALL>";
+            string label = LabelCombo.SelectedItem as string ?? LABEL_DEFAULT;
             string search = FolderSearchBox.Text;
             // With <ALL> every configured path is searched, otherwise only the entries whose label
             // value equals the selected label.
-            Predicate<DictionaryEntry> predicate = (DictionaryEntry entry) => object.Equals("<ALL>", label) || object.Equals(entry.Value, label);
+            Predicate<DictionaryEntry> predicate = (DictionaryEntry entry) => object.Equals(LABEL_DEFAULT, label) || object.Equals(entry.Value, label);
             ProgressDialog d = new ProgressDialog(Text, $"Enumerating users: {string.Empty}");
             using BackgroundWorker bgw = new BackgroundWorker();
             bgw.WorkerReportsProgress = true;
@@ -1629,7 +1629,7 @@ namespace Dorbefen.FlexProfiles.Support
             ProfileTag tag = ((kryptonListItem != null && kryptonListItem.Tag is ProfileTag) ? ((ProfileTag)kryptonListItem.Tag) : null);
             if (tag != null)
             {
-                bool allGroupsSelected = object.Equals("<ALL>", LabelCombo.SelectedItem);
+                bool allGroupsSelected = object.Equals(LABEL_DEFAULT, LabelCombo.SelectedItem);
                 // With "<ALL>" every backup and log path is tried, otherwise only those with the
                 // user's label.
                 Predicate<DictionaryEntry> predicate = (DictionaryEntry entry) => allGroupsSelected || object.Equals(entry.Value, tag.Label);
