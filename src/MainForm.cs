@@ -253,34 +253,34 @@ namespace Dorbefen.FlexProfiles.Support
 
             foreach (DictionaryEntry entry in profileArchivePath.Where(predicate))
             {
-                string text = (string)entry.Key;
-                string[] array = PathHelper.SplitPath(text);
+                string configuredPath = (string)entry.Key;
+                string[] segments = PathHelper.SplitPath(configuredPath);
                 // The placeholder has to fill a whole path segment or be part of one. Everything
                 // before that segment is the fixed root that gets enumerated.
-                int num = Array.FindIndex(array, (string el) => el.IndexOf(UserFolderPlaceholder) != -1);
-                if (num == -1)
+                int placeholderIndex = Array.FindIndex(segments, (string el) => el.IndexOf(UserFolderPlaceholder) != -1);
+                if (placeholderIndex == -1)
                 {
-                    throw new ArgumentException($"'{text}' is not a valid '\u003cprofileArchivePath\u003e' setting ('{UserFolderPlaceholder}' placeholder is missing).");
+                    throw new ArgumentException($"'{configuredPath}' is not a valid '\u003cprofileArchivePath\u003e' setting ('{UserFolderPlaceholder}' placeholder is missing).");
                 }
 
                 // This is the root above the user folders, for example the share folder that holds
                 // one subfolder per user.
-                string text2 = PathHelper.CombinePath(array.Slice(0, num));
-                if (!Directory.Exists(text2))
+                string root = PathHelper.CombinePath(segments.Slice(0, placeholderIndex));
+                if (!Directory.Exists(root))
                 {
-                    throw new ArgumentException($"'{text}' is not a valid '\u003cprofileArchivePath\u003e' setting (folder '{text2}' does not exist).");
+                    throw new ArgumentException($"'{configuredPath}' is not a valid '\u003cprofileArchivePath\u003e' setting (folder '{root}' does not exist).");
                 }
 
                 // The search text becomes part of the folder wildcard, so an empty search lists
                 // every user folder under the root.
-                text2 = ((!string.IsNullOrEmpty(search)) ? Path.Combine(text2, "*" + search + "*") : Path.Combine(text2, "*"));
+                root = ((!string.IsNullOrEmpty(search)) ? Path.Combine(root, "*" + search + "*") : Path.Combine(root, "*"));
                 // Segments after the placeholder are appended to each user folder, for example
                 // "%user%\Archives" gives "<user>\Archives". When the placeholder is the last
                 // segment there is no suffix.
-                string personalizationSuffix = ((num < array.Length - 1) ? PathHelper.CombinePath(array.Slice(num + 1)) : null);
-                foreach (string folderPath in PathHelper.GetMatchingFolders(text2))
+                string personalizationSuffix = ((placeholderIndex < segments.Length - 1) ? PathHelper.CombinePath(segments.Slice(placeholderIndex + 1)) : null);
+                foreach (string folderPath in PathHelper.GetMatchingFolders(root))
                 {
-                    string text3 = Path.GetFileName(folderPath);
+                    string userName = Path.GetFileName(folderPath);
                     string path = folderPath;
                     if (personalizationSuffix != null)
                     {
@@ -294,8 +294,8 @@ namespace Dorbefen.FlexProfiles.Support
                     {
                         Label = ((string)entry.Value),
                         ProfileArchivePath = path,
-                        ProfileArchiveOffset = array.Length,
-                        UserName = text3
+                        ProfileArchiveOffset = segments.Length,
+                        UserName = userName
                     };
                 }
             }
@@ -344,41 +344,41 @@ namespace Dorbefen.FlexProfiles.Support
                 {
                     // The archive's relative path, with .zip changed to .ini, is looked up under
                     // the "general" folder of the config share.
-                    string text = Path.Combine(path, Path.ChangeExtension(archive, ".ini"));
-                    if (PathHelper.FileExists(text))
+                    string config = Path.Combine(path, Path.ChangeExtension(archive, ".ini"));
+                    if (PathHelper.FileExists(config))
                     {
-                        FlexConfigurationFile flexConfigurationFile = new FlexConfigurationFile(text);
-                        string text2 = flexConfigurationFile.Title ?? Path.GetFileNameWithoutExtension(text);
-                        string text3 = Path.ChangeExtension(text, ".ico");
-                        if (PathHelper.FileExists(text3))
+                        FlexConfigurationFile flexConfigurationFile = new FlexConfigurationFile(config);
+                        string title = flexConfigurationFile.Title ?? Path.GetFileNameWithoutExtension(config);
+                        string ico = Path.ChangeExtension(config, ".ico");
+                        if (PathHelper.FileExists(ico))
                         {
                             try
                             {
-                                using (Icon value = new Icon(text3))
+                                using (Icon icon = new Icon(ico))
                                 {
                                     // The icon is keyed by its full path, and that path is later
                                     // used as the list item's ImageKey.
-                                    IconList.Images.Add(text3, value);
+                                    IconList.Images.Add(ico, icon);
                                 }
                             }
                             catch
                             {
                                 // An unreadable icon falls back to the default image at index 0.
-                                text3 = null;
+                                ico = null;
                             }
                         }
                         else
                         {
-                            text3 = null;
+                            ico = null;
                         }
 
                         configTag = new ConfigTag
                         {
-                            Config = text,
+                            Config = config,
                             ConfigOffset = PathHelper.SplitPath(path).Length,
-                            Ico = text3,
+                            Ico = ico,
                             IsOsSpecific = flexConfigurationFile.IsOsSpecific,
-                            Title = text2
+                            Title = title
                         };
                     }
                 }
@@ -509,14 +509,14 @@ namespace Dorbefen.FlexProfiles.Support
                 return;
             }
 
-            bool flag = !Settings.Default.DisableAclUpdateManaged;
+            bool copyAcl = !Settings.Default.DisableAclUpdateManaged;
             FileSecurity fileSecurity = null;
             FileInfo fileInfo = new FileInfo(archive);
             if (fileInfo.Exists)
             {
                 // On a reset the live archive's ACL is kept for the new flag file. On a restore it
                 // is taken from the backup further down.
-                if (flag && string.IsNullOrEmpty(backup))
+                if (copyAcl && string.IsNullOrEmpty(backup))
                 {
                     fileSecurity = fileInfo.GetAccessControl(AccessControlSections.Access);
                 }
@@ -536,7 +536,7 @@ namespace Dorbefen.FlexProfiles.Support
 
             if (!string.IsNullOrEmpty(backup))
             {
-                if (flag)
+                if (copyAcl)
                 {
                     fileSecurity = File.GetAccessControl(backup, AccessControlSections.Access);
                 }
@@ -552,7 +552,7 @@ namespace Dorbefen.FlexProfiles.Support
             File.WriteAllText(text, "# This file is used by EvteTo DEM - DO NOT REMOVE\n");
             // With no ACL captured, for example on a reset when no archive existed, the flag and
             // the archive keep the default permissions.
-            if (flag && fileSecurity != null)
+            if (copyAcl && fileSecurity != null)
             {
                 UpdateAcl(text, fileSecurity);
                 if (!string.IsNullOrEmpty(backup))
@@ -622,19 +622,19 @@ namespace Dorbefen.FlexProfiles.Support
             // The last "-win" is used, so "Word-Win10.zip" gives WIN10 and "Word.zip". A suffix
             // that does not parse, for example "-winword", leaves the path and UNDEFINED
             // unchanged.
-            int num = fileNameWithoutExtension.LastIndexOf("-win", StringComparison.InvariantCultureIgnoreCase);
-            if (num != -1)
+            int suffixIndex = fileNameWithoutExtension.LastIndexOf("-win", StringComparison.InvariantCultureIgnoreCase);
+            if (suffixIndex != -1)
             {
                 try
                 {
                     // Starting one character after the dash passes "Win10" to the case-insensitive
                     // enum parse.
-                    version = (Version)Enum.Parse(typeof(Version), fileNameWithoutExtension.Substring(num + 1), ignoreCase: true);
-                    string[] array = PathHelper.SplitPath(path);
-                    int num2 = array.Length - 1;
-                    string extension = Path.GetExtension(array[num2]);
-                    array[num2] = fileNameWithoutExtension.Substring(0, num) + extension;
-                    path = PathHelper.CombinePath(array);
+                    version = (Version)Enum.Parse(typeof(Version), fileNameWithoutExtension.Substring(suffixIndex + 1), ignoreCase: true);
+                    string[] segments = PathHelper.SplitPath(path);
+                    int lastIndex = segments.Length - 1;
+                    string extension = Path.GetExtension(segments[lastIndex]);
+                    segments[lastIndex] = fileNameWithoutExtension.Substring(0, suffixIndex) + extension;
+                    path = PathHelper.CombinePath(segments);
                 }
                 catch
                 {
