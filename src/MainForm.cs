@@ -739,27 +739,27 @@ namespace Dorbefen.FlexProfiles.Support
             }
 
             ArchiveTag archiveTag = (ArchiveTag)listViewItem.Tag;
-            bool flag = PathHelper.FileExists(archiveTag.ProfileArchive);
-            bool flag2 = FileList.SelectedIndices.Count == 1;
+            bool archiveExists = PathHelper.FileExists(archiveTag.ProfileArchive);
+            bool singleSelection = FileList.SelectedIndices.Count == 1;
             if (Settings.Default.AllowEditArchiveManaged)
             {
-                MenuItem menuItem = new MenuItem("Edit profile archive", OnEditItemClick);
+                MenuItem editItem = new MenuItem("Edit profile archive", OnEditItemClick);
                 // Editing needs exactly one existing archive and zip support.
-                menuItem.Enabled = (flag && flag2 && FlexZip.CanZip);
-                menu.MenuItems.Add(menuItem);
+                editItem.Enabled = (archiveExists && singleSelection && FlexZip.CanZip);
+                menu.MenuItems.Add(editItem);
             }
 
-            MenuItem menuItem2 = new MenuItem(flag2 ? "Reset profile archive" : "Reset multiple profile archives", OnResetItemClick);
+            MenuItem resetItem = new MenuItem(singleSelection ? "Reset profile archive" : "Reset multiple profile archives", OnResetItemClick);
             // With several items selected Reset is offered even if some archives are missing.
-            menuItem2.Enabled = (flag || !flag2);
-            menu.MenuItems.Add(menuItem2);
-            MenuItem menuItem4 = new MenuItem("Restore profile archive");
-            if (flag2)
+            resetItem.Enabled = (archiveExists || !singleSelection);
+            menu.MenuItems.Add(resetItem);
+            MenuItem restoreItem = new MenuItem("Restore profile archive");
+            if (singleSelection)
             {
                 using SafeLocalHandle safeLocalHandle = NativeMethods.LocalAlloc(NativeMethods.MEM_ATTRIBUTES.LMEM_ZEROINIT, Marshal.SizeOf(typeof(NativeMethods.WIN32_FIND_DATA)));
                 foreach (string backup in PathHelper.GetMatchingFiles(archiveTag.BackupArchive, multiple: false, safeLocalHandle))
                 {
-                    NativeMethods.WIN32_FIND_DATA wIN32_FIND_DATA = (NativeMethods.WIN32_FIND_DATA)Marshal.PtrToStructure(safeLocalHandle.DangerousGetHandle(), typeof(NativeMethods.WIN32_FIND_DATA));
+                    NativeMethods.WIN32_FIND_DATA findData = (NativeMethods.WIN32_FIND_DATA)Marshal.PtrToStructure(safeLocalHandle.DangerousGetHandle(), typeof(NativeMethods.WIN32_FIND_DATA));
                     string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(backup);
                     // The last 18 characters of the name hold " yyyy-MM-dd HHmmss". Names that do
                     // not parse are left out.
@@ -769,24 +769,24 @@ namespace Dorbefen.FlexProfiles.Support
                         continue;
                     }
 
-                    string size = GetStringFromKBSize(((long)wIN32_FIND_DATA.nFileSizeHigh << 32) | wIN32_FIND_DATA.nFileSizeLow);
+                    string size = GetStringFromKBSize(((long)findData.nFileSizeHigh << 32) | findData.nFileSizeLow);
                     // The left-to-right mark keeps the size in parentheses in place with
                     // right-to-left text. Doubled ampersands keep "&" from becoming a mnemonic.
-                    MenuItem menuItem3 = new MenuItem(string.Format("{0} \u200E({1})", time, size).Replace("&", "&&"), OnRestoreItemClick);
+                    MenuItem backupItem = new MenuItem(string.Format("{0} \u200E({1})", time, size).Replace("&", "&&"), OnRestoreItemClick);
                     // The backup path is carried in Name, and OnRestoreItemClick reads it from
                     // there.
-                    menuItem3.Name = backup;
-                    menuItem4.MenuItems.Add(menuItem3);
+                    backupItem.Name = backup;
+                    restoreItem.MenuItems.Add(backupItem);
                 }
             }
 
-            menuItem4.Enabled = (menuItem4.MenuItems.Count > 0);
-            menu.MenuItems.Add(menuItem4);
+            restoreItem.Enabled = (restoreItem.MenuItems.Count > 0);
+            menu.MenuItems.Add(restoreItem);
             if (Settings.Default.AllowExploreManaged)
             {
-                MenuItem menuItem5 = new MenuItem("Show profile archive in Windows Explorer", OnShowItemClick);
-                menuItem5.Enabled = (flag && flag2);
-                menu.MenuItems.Add(menuItem5);
+                MenuItem showItem = new MenuItem("Show profile archive in Windows Explorer", OnShowItemClick);
+                showItem.Enabled = (archiveExists && singleSelection);
+                menu.MenuItems.Add(showItem);
             }
 
             if (menu.MenuItems.Count > 0)
@@ -931,7 +931,7 @@ namespace Dorbefen.FlexProfiles.Support
                 using SafeLocalHandle safeLocalHandle = NativeMethods.LocalAlloc(NativeMethods.MEM_ATTRIBUTES.LMEM_ZEROINIT, Marshal.SizeOf(typeof(NativeMethods.WIN32_FIND_DATA)));
                 foreach (string backupArchive in PathHelper.GetMatchingFiles(archiveTagForSelectedFile.BackupArchive, multiple: false, safeLocalHandle))
                 {
-                    NativeMethods.WIN32_FIND_DATA wIN32_FIND_DATA = (NativeMethods.WIN32_FIND_DATA)Marshal.PtrToStructure(safeLocalHandle.DangerousGetHandle(), typeof(NativeMethods.WIN32_FIND_DATA));
+                    NativeMethods.WIN32_FIND_DATA findData = (NativeMethods.WIN32_FIND_DATA)Marshal.PtrToStructure(safeLocalHandle.DangerousGetHandle(), typeof(NativeMethods.WIN32_FIND_DATA));
                     string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(backupArchive);
                     string time = GetStringFromDateTime(fileNameWithoutExtension.Substring(fileNameWithoutExtension.Length - WILDCARD_DATETIME.Length).Trim(), out var failed);
                     if (failed)
@@ -939,7 +939,7 @@ namespace Dorbefen.FlexProfiles.Support
                         continue;
                     }
 
-                    string size = GetStringFromKBSize(((long)wIN32_FIND_DATA.nFileSizeHigh << 32) | wIN32_FIND_DATA.nFileSizeLow);
+                    string size = GetStringFromKBSize(((long)findData.nFileSizeHigh << 32) | findData.nFileSizeLow);
                     KryptonContextMenuItem kryptonContextMenuItem = new KryptonContextMenuItem(string.Format("{0} \u200E({1})", time, size).Replace("&", "&&"), OnRestoreItemClick);
                     kryptonContextMenuItem.Tag = new global::System.Pair<ArchiveTag, string>(archiveTagForSelectedFile, backupArchive);
                     kryptonContextMenuItems.Items.Add(kryptonContextMenuItem);
@@ -1044,7 +1044,7 @@ namespace Dorbefen.FlexProfiles.Support
         private void PerformProfileArchiveReset()
         {
             List<string> archives = new List<string>();
-            string text = "this profile archive";
+            string subject = "this profile archive";
             foreach (ListViewItem selectedItem in FileList.SelectedItems)
             {
                 if (selectedItem.Tag is ArchiveTag { } archiveTag)
@@ -1052,7 +1052,7 @@ namespace Dorbefen.FlexProfiles.Support
                     archives.Add(archiveTag.ProfileArchive);
                     // For a single selection the message names the item, and the count replaces it
                     // when several are selected.
-                    text = $"'{selectedItem.Text}'";
+                    subject = $"'{selectedItem.Text}'";
                 }
             }
 
@@ -1063,11 +1063,11 @@ namespace Dorbefen.FlexProfiles.Support
 
             if (archives.Count > 1)
             {
-                text = $"these {archives.Count} profile archives";
+                subject = $"these {archives.Count} profile archives";
             }
 
             // Button2, "No", is the default, so pressing Enter does not delete settings.
-            if (MessageBox.Show(this, $"Do you want to reset {text} to the default configuration?\r\n\r\nThe current settings will be deleted.", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
+            if (MessageBox.Show(this, $"Do you want to reset {subject} to the default configuration?\r\n\r\nThe current settings will be deleted.", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
             {
                 return;
             }
@@ -1101,8 +1101,8 @@ namespace Dorbefen.FlexProfiles.Support
                 }
                 else
                 {
-                    string text2 = string.Format("Failed to reset settings to default:{0}{1}", Environment.NewLine, e.Error.Message);
-                    MessageBox.Show(this, text2, Text, MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                    string message = string.Format("Failed to reset settings to default:{0}{1}", Environment.NewLine, e.Error.Message);
+                    MessageBox.Show(this, message, Text, MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 }
 
                 FileSearchBox.Text = string.Empty;
@@ -1120,13 +1120,13 @@ namespace Dorbefen.FlexProfiles.Support
                 return;
             }
 
-            string text = ((ArchiveTag)listViewItem.Tag).ProfileArchive;
-            string text2 = $"'{listViewItem.Text}'";
+            string archive = ((ArchiveTag)listViewItem.Tag).ProfileArchive;
+            string title = $"'{listViewItem.Text}'";
             string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(backup);
             // The timestamp is taken from the backup name, as in the menu builders.
-            string text3 = fileNameWithoutExtension.Substring(fileNameWithoutExtension.Length - WILDCARD_DATETIME.Length).Trim();
-            text3 = GetStringFromDateTime(text3, out var _);
-            if (MessageBox.Show(this, $"Do you want to restore the {text2} settings from a backup?\r\n\r\nThe current settings will be replaced by the settings that were saved on {text3}.", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
+            string time = fileNameWithoutExtension.Substring(fileNameWithoutExtension.Length - WILDCARD_DATETIME.Length).Trim();
+            time = GetStringFromDateTime(time, out var _);
+            if (MessageBox.Show(this, $"Do you want to restore the {title} settings from a backup?\r\n\r\nThe current settings will be replaced by the settings that were saved on {time}.", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
             {
                 return;
             }
@@ -1143,7 +1143,7 @@ namespace Dorbefen.FlexProfiles.Support
             backgroundWorker.DoWork += delegate
             {
                 // The archive path was read on the UI thread before the worker starts.
-                RestoreProfileArchive(text, backup);
+                RestoreProfileArchive(archive, backup);
             };
             backgroundWorker.RunWorkerCompleted += delegate (object sender, RunWorkerCompletedEventArgs e)
             {
@@ -1154,8 +1154,8 @@ namespace Dorbefen.FlexProfiles.Support
                 }
                 else
                 {
-                    string text5 = string.Format("Failed to restore settings:{0}{1}", Environment.NewLine, e.Error.Message);
-                    MessageBox.Show(this, text5, Text, MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                    string message = string.Format("Failed to restore settings:{0}{1}", Environment.NewLine, e.Error.Message);
+                    MessageBox.Show(this, message, Text, MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 }
 
                 FileSearchBox.Text = string.Empty;
@@ -1189,8 +1189,8 @@ namespace Dorbefen.FlexProfiles.Support
                         throw new InvalidOperationException("Selected user profile configuration contains errors.");
                     }
 
-                    long num = 0L;
-                    long num2 = 0L;
+                    long totalBackupSize = 0L;
+                    long totalArchiveSize = 0L;
                     if (!string.IsNullOrEmpty(tag.ProfileArchivePath))
                     {
                         using SafeLocalHandle safeLocalHandle = NativeMethods.LocalAlloc(NativeMethods.MEM_ATTRIBUTES.LMEM_ZEROINIT, Marshal.SizeOf(typeof(NativeMethods.WIN32_FIND_DATA)));
@@ -1205,8 +1205,8 @@ namespace Dorbefen.FlexProfiles.Support
                             // to the user's archive folder, so the same application maps to the
                             // same .ini for every user. A "-WinXX" suffix is then removed so that
                             // OS-specific archives share one config.
-                            string path2 = StripVersionSuffix(PathHelper.CombinePath(PathHelper.SplitPath(matchingFile).Slice(tag.ProfileArchiveOffset)), out version);
-                            ConfigTag configFromArchive = GetConfigFromArchive(path2);
+                            string strippedPath = StripVersionSuffix(PathHelper.CombinePath(PathHelper.SplitPath(matchingFile).Slice(tag.ProfileArchiveOffset)), out version);
+                            ConfigTag configFromArchive = GetConfigFromArchive(strippedPath);
                             // An OS-specific config only accepts archives with a parseable version
                             // suffix, and a generic config only accepts archives without one.
                             // Mismatched archives and archives without an .ini are left out of the
@@ -1220,19 +1220,19 @@ namespace Dorbefen.FlexProfiles.Support
                             // for example "Office\Word-UNDEFINED" or "Office\Word-WIN10". Backups
                             // are merged into these rows by this key, so the same format has to be
                             // built in both loops.
-                            string name = $"{Path.ChangeExtension(path2, null)}-{version}";
-                            NativeMethods.WIN32_FIND_DATA wIN32_FIND_DATA = (NativeMethods.WIN32_FIND_DATA)Marshal.PtrToStructure(safeLocalHandle.DangerousGetHandle(), typeof(NativeMethods.WIN32_FIND_DATA));
+                            string name = $"{Path.ChangeExtension(strippedPath, null)}-{version}";
+                            NativeMethods.WIN32_FIND_DATA findData = (NativeMethods.WIN32_FIND_DATA)Marshal.PtrToStructure(safeLocalHandle.DangerousGetHandle(), typeof(NativeMethods.WIN32_FIND_DATA));
                             listViewItem = new ListViewItem(Path.Combine(Path.GetDirectoryName(PathHelper.CombinePath(PathHelper.SplitPath(configFromArchive.Config).Slice(configFromArchive.ConfigOffset))), configFromArchive.Title))
                             {
                                 ImageIndex = 0,
                                 Name = name
                             };
-                            long num3 = ((long)wIN32_FIND_DATA.nFileSizeHigh << 32) | wIN32_FIND_DATA.nFileSizeLow;
-                            num2 += num3;
+                            long archiveSize = ((long)findData.nFileSizeHigh << 32) | findData.nFileSizeLow;
+                            totalArchiveSize += archiveSize;
                             listViewItem.SubItems.Add(new ListViewItem.ListViewSubItem
                             {
-                                Tag = num3,
-                                Text = GetStringFromKBSize(num3)
+                                Tag = archiveSize,
+                                Text = GetStringFromKBSize(archiveSize)
                             });
                             // Backup size starts at 0L, not empty, because the size columns sort
                             // on Tag and the backup loop adds to it with Convert.ToInt64.
@@ -1262,83 +1262,83 @@ namespace Dorbefen.FlexProfiles.Support
 
                     if (!string.IsNullOrEmpty(tag.ProfileArchiveBackupPath))
                     {
-                        using SafeLocalHandle safeLocalHandle2 = NativeMethods.LocalAlloc(NativeMethods.MEM_ATTRIBUTES.LMEM_ZEROINIT, Marshal.SizeOf(typeof(NativeMethods.WIN32_FIND_DATA)));
+                        using SafeLocalHandle safeLocalHandle = NativeMethods.LocalAlloc(NativeMethods.MEM_ATTRIBUTES.LMEM_ZEROINIT, Marshal.SizeOf(typeof(NativeMethods.WIN32_FIND_DATA)));
                         // The pattern requires at least one name character, then a space, a
                         // 10-character date and a 6-character time, for example "Word 2024-01-31
                         // 142530.zip".
-                        foreach (string matchingFile2 in PathHelper.GetMatchingFiles(Path.Combine(tag.ProfileArchiveBackupPath, WILDCARD_ANY_BACKUP_ZIP), multiple: true, safeLocalHandle2))
+                        foreach (string backupFile in PathHelper.GetMatchingFiles(Path.Combine(tag.ProfileArchiveBackupPath, WILDCARD_ANY_BACKUP_ZIP), multiple: true, safeLocalHandle))
                         {
-                            string[] pathParts = PathHelper.SplitPath(matchingFile2);
+                            string[] pathParts = PathHelper.SplitPath(backupFile);
                             int lastIndex = pathParts.Length - 1;
                             string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(pathParts[lastIndex]);
                             // The 18-character timestamp suffix is cut off and ".zip" is added
                             // back. This makes the path comparable to the live archive name, so
                             // "Word-Win10 2024-01-31 142530.zip" becomes "Word-Win10.zip".
                             pathParts[lastIndex] = fileNameWithoutExtension.Substring(0, fileNameWithoutExtension.Length - WILDCARD_DATETIME.Length) + ".zip";
-                            string path4 = PathHelper.CombinePath(pathParts.Slice(tag.ProfileArchiveBackupOffset));
-                            Version version2;
-                            string path5 = StripVersionSuffix(path4, out version2);
-                            ConfigTag configFromArchive2 = GetConfigFromArchive(path5);
-                            if (configFromArchive2 == null || (configFromArchive2.IsOsSpecific && version2 == Version.UNDEFINED) || (!configFromArchive2.IsOsSpecific && version2 != Version.UNDEFINED))
+                            string relativePath = PathHelper.CombinePath(pathParts.Slice(tag.ProfileArchiveBackupOffset));
+                            Version version;
+                            string strippedPath = StripVersionSuffix(relativePath, out version);
+                            ConfigTag configFromArchive = GetConfigFromArchive(strippedPath);
+                            if (configFromArchive == null || (configFromArchive.IsOsSpecific && version == Version.UNDEFINED) || (!configFromArchive.IsOsSpecific && version != Version.UNDEFINED))
                             {
                                 continue;
                             }
 
-                            string name2 = $"{Path.ChangeExtension(path5, null)}-{version2}";
-                            NativeMethods.WIN32_FIND_DATA wIN32_FIND_DATA2 = (NativeMethods.WIN32_FIND_DATA)Marshal.PtrToStructure(safeLocalHandle2.DangerousGetHandle(), typeof(NativeMethods.WIN32_FIND_DATA));
+                            string name = $"{Path.ChangeExtension(strippedPath, null)}-{version}";
+                            NativeMethods.WIN32_FIND_DATA findData = (NativeMethods.WIN32_FIND_DATA)Marshal.PtrToStructure(safeLocalHandle.DangerousGetHandle(), typeof(NativeMethods.WIN32_FIND_DATA));
                             // An existing row means the live archive was already found, so this
                             // backup only adds to that row's backup size.
-                            listViewItem = lvis.FindAll((ListViewItem item) => string.Equals(name2, item.Name)).FirstOrDefault();
+                            listViewItem = lvis.FindAll((ListViewItem item) => string.Equals(name, item.Name)).FirstOrDefault();
                             if (listViewItem == null)
                             {
                                 // This row is for a backup whose live archive no longer exists.
                                 // Its archive size stays 0 and its ProfileArchive points to where
                                 // the live archive would be, so a restore can recreate it.
-                                listViewItem = new ListViewItem(Path.Combine(Path.GetDirectoryName(PathHelper.CombinePath(PathHelper.SplitPath(configFromArchive2.Config).Slice(configFromArchive2.ConfigOffset))), configFromArchive2.Title))
+                                listViewItem = new ListViewItem(Path.Combine(Path.GetDirectoryName(PathHelper.CombinePath(PathHelper.SplitPath(configFromArchive.Config).Slice(configFromArchive.ConfigOffset))), configFromArchive.Title))
                                 {
                                     ImageIndex = 0,
-                                    Name = name2
+                                    Name = name
                                 };
                                 listViewItem.SubItems.Add(new ListViewItem.ListViewSubItem
                                 {
                                     Tag = 0L
                                 });
-                                long num5 = ((long)wIN32_FIND_DATA2.nFileSizeHigh << 32) | wIN32_FIND_DATA2.nFileSizeLow;
-                                num += num5;
+                                long backupSize = ((long)findData.nFileSizeHigh << 32) | findData.nFileSizeLow;
+                                totalBackupSize += backupSize;
                                 listViewItem.SubItems.Add(new ListViewItem.ListViewSubItem
                                 {
-                                    Tag = num5,
-                                    Text = GetStringFromKBSize(num5)
+                                    Tag = backupSize,
+                                    Text = GetStringFromKBSize(backupSize)
                                 });
                                 listViewItem.SubItems.Add(new ListViewItem.ListViewSubItem
                                 {
-                                    Text = GetStringFromVersion(version2)
+                                    Text = GetStringFromVersion(version)
                                 });
                                 listViewItem.Tag = new ArchiveTag
                                 {
-                                    ProfileArchive = Path.Combine(tag.ProfileArchivePath, Path.ChangeExtension(path4, "zip")),
+                                    ProfileArchive = Path.Combine(tag.ProfileArchivePath, Path.ChangeExtension(relativePath, "zip")),
                                     ProfileArchiveOffset = tag.ProfileArchiveOffset,
                                     UserName = tag.UserName
                                 };
-                                if (!string.IsNullOrEmpty(configFromArchive2.Ico))
+                                if (!string.IsNullOrEmpty(configFromArchive.Ico))
                                 {
-                                    listViewItem.ImageKey = configFromArchive2.Ico;
+                                    listViewItem.ImageKey = configFromArchive.Ico;
                                 }
 
                                 lvis.Add(listViewItem);
-                                bgw.ReportProgress(0, configFromArchive2.Title);
+                                bgw.ReportProgress(0, configFromArchive.Title);
                             }
                             else
                             {
                                 // SubItems[2] is the backup size column. Index 0 is the title and
                                 // index 1 is the archive size.
-                                ListViewItem.ListViewSubItem item2 = listViewItem.SubItems[2];
-                                long value = Convert.ToInt64(item2.Tag);
-                                long num6 = ((long)wIN32_FIND_DATA2.nFileSizeHigh << 32) | wIN32_FIND_DATA2.nFileSizeLow;
-                                num += num6;
-                                value += num6;
-                                item2.Tag = value;
-                                item2.Text = GetStringFromKBSize(value);
+                                ListViewItem.ListViewSubItem backupSizeItem = listViewItem.SubItems[2];
+                                long value = Convert.ToInt64(backupSizeItem.Tag);
+                                long backupSize = ((long)findData.nFileSizeHigh << 32) | findData.nFileSizeLow;
+                                totalBackupSize += backupSize;
+                                value += backupSize;
+                                backupSizeItem.Tag = value;
+                                backupSizeItem.Text = GetStringFromKBSize(value);
                             }
 
                             ArchiveTag archiveTag = (ArchiveTag)listViewItem.Tag;
@@ -1349,7 +1349,7 @@ namespace Dorbefen.FlexProfiles.Support
                                 // The timestamp is put back as wildcards, so BackupArchive matches
                                 // every dated backup of this archive. It is used later to enable
                                 // Restore and to list the restore choices.
-                                archiveTag.BackupArchive = PathHelper.CombinePath(new string[] { Path.GetDirectoryName(matchingFile2), $"{fileNameWithoutExtension.Substring(0, fileNameWithoutExtension.Length - WILDCARD_DATETIME.Length)}{WILDCARD_DATETIME}.zip" });
+                                archiveTag.BackupArchive = PathHelper.CombinePath(new string[] { Path.GetDirectoryName(backupFile), $"{fileNameWithoutExtension.Substring(0, fileNameWithoutExtension.Length - WILDCARD_DATETIME.Length)}{WILDCARD_DATETIME}.zip" });
                                 archiveTag.BackupArchiveOffset = tag.ProfileArchiveBackupOffset;
                             }
                         }
@@ -1357,28 +1357,28 @@ namespace Dorbefen.FlexProfiles.Support
 
                     // First is the total archive size and Second is the total backup size. Both
                     // are read on the UI thread for the total label.
-                    e.Result = new global::System.Pair<long, long>(num2, num);
+                    e.Result = new global::System.Pair<long, long>(totalArchiveSize, totalBackupSize);
                     // This is set on the worker thread and is only read later, when a log is
                     // opened.
                     CurrentlySelectedUser = tag.UserName;
 
                     if (!string.IsNullOrEmpty(tag.LogPath))
                     {
-                        using SafeLocalHandle safeLocalHandle4 = NativeMethods.LocalAlloc(NativeMethods.MEM_ATTRIBUTES.LMEM_ZEROINIT, Marshal.SizeOf(typeof(NativeMethods.WIN32_FIND_DATA)));
+                        using SafeLocalHandle safeLocalHandle = NativeMethods.LocalAlloc(NativeMethods.MEM_ATTRIBUTES.LMEM_ZEROINIT, Marshal.SizeOf(typeof(NativeMethods.WIN32_FIND_DATA)));
                         // Status logs of the sync tool are listed next to the configured log
                         // pattern, from the same folder.
-                        string path6 = Path.Combine(Path.GetDirectoryName(tag.LogPath), WILDCARD_ANY_SYNC_LOG);
+                        string statusLogPattern = Path.Combine(Path.GetDirectoryName(tag.LogPath), WILDCARD_ANY_SYNC_LOG);
                         // Both enumerations share one find-data buffer. This works because each
                         // size is read before the enumerator moves on.
-                        foreach (string item3 in PathHelper.GetMatchingFiles(tag.LogPath, multiple: false, safeLocalHandle4).Concat(PathHelper.GetMatchingFiles(path6, multiple: false, safeLocalHandle4)))
+                        foreach (string logFile in PathHelper.GetMatchingFiles(tag.LogPath, multiple: false, safeLocalHandle).Concat(PathHelper.GetMatchingFiles(statusLogPattern, multiple: false, safeLocalHandle)))
                         {
-                            NativeMethods.WIN32_FIND_DATA wIN32_FIND_DATA4 = (NativeMethods.WIN32_FIND_DATA)Marshal.PtrToStructure(safeLocalHandle4.DangerousGetHandle(), typeof(NativeMethods.WIN32_FIND_DATA));
-                            long fileSize = ((long)wIN32_FIND_DATA4.nFileSizeHigh << 32) | wIN32_FIND_DATA4.nFileSizeLow;
-                            string key = $"{Path.GetFileName(item3)} \u200E({GetStringFromKBSize(fileSize)})";
+                            NativeMethods.WIN32_FIND_DATA findData = (NativeMethods.WIN32_FIND_DATA)Marshal.PtrToStructure(safeLocalHandle.DangerousGetHandle(), typeof(NativeMethods.WIN32_FIND_DATA));
+                            long fileSize = ((long)findData.nFileSizeHigh << 32) | findData.nFileSizeLow;
+                            string key = $"{Path.GetFileName(logFile)} \u200E({GetStringFromKBSize(fileSize)})";
                             // The key holds the file name and the formatted size, so the sorted
                             // menu follows file name order. Two files with the same name and size
                             // text would throw on Add.
-                            logMenuItems.Add(key, item3);
+                            logMenuItems.Add(key, logFile);
                         }
                     }
                 }
@@ -1438,11 +1438,11 @@ namespace Dorbefen.FlexProfiles.Support
                     if (logMenuItems.Count > 0)
                     {
                         KryptonContextMenuItems kryptonContextMenuItems = new KryptonContextMenuItems();
-                        foreach (string key2 in logMenuItems.Keys)
+                        foreach (string key in logMenuItems.Keys)
                         {
-                            kryptonContextMenuItems.Items.Add(new KryptonContextMenuItem(key2.Replace("&", "&&"), OnViewLogItemClick)
+                            kryptonContextMenuItems.Items.Add(new KryptonContextMenuItem(key.Replace("&", "&&"), OnViewLogItemClick)
                             {
-                                Tag = logMenuItems[key2]
+                                Tag = logMenuItems[key]
                             });
                         }
 
@@ -1481,7 +1481,7 @@ namespace Dorbefen.FlexProfiles.Support
         private void InitializeLabelsCombo()
         {
             Hashtable profileArchivePath = Settings.Default.ProfileArchivePath;
-            bool flag = true;
+            bool hideLabels = true;
             if (profileArchivePath != null)
             {
                 ArrayList arrayList = new ArrayList();
@@ -1498,7 +1498,7 @@ namespace Dorbefen.FlexProfiles.Support
                 // label. Otherwise its panel is hidden and the folder list grows into its space.
                 if (arrayList.Count > 1)
                 {
-                    flag = false;
+                    hideLabels = false;
                     // When "<ALL>" is not allowed, the first label in sorted order is selected
                     // initially.
                     if (!Settings.Default.DisallowAllLabelsManaged)
@@ -1512,7 +1512,7 @@ namespace Dorbefen.FlexProfiles.Support
                 }
             }
 
-            if (flag)
+            if (hideLabels)
             {
                 LabelPanel.Visible = false;
                 FolderListPanel.Location = new Point(FolderListPanel.Location.X, FolderListPanel.Location.Y - LabelPanel.Height);
