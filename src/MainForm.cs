@@ -273,11 +273,11 @@ namespace Dorbefen.FlexProfiles.Support
 
                 // The search text becomes part of the folder wildcard, so an empty search lists
                 // every user folder under the root.
-                root = ((!string.IsNullOrEmpty(search)) ? Path.Combine(root, "*" + search + "*") : Path.Combine(root, "*"));
+                root = !string.IsNullOrEmpty(search) ? Path.Combine(root, "*" + search + "*") : Path.Combine(root, "*");
                 // Segments after the placeholder are appended to each user folder, for example
                 // "%user%\Archives" gives "<user>\Archives". When the placeholder is the last
                 // segment there is no suffix.
-                string personalizationSuffix = ((placeholderIndex < segments.Length - 1) ? PathHelper.CombinePath(segments.Slice(placeholderIndex + 1)) : null);
+                string personalizationSuffix = placeholderIndex < segments.Length - 1 ? PathHelper.CombinePath(segments.Slice(placeholderIndex + 1)) : null;
                 foreach (string folderPath in PathHelper.GetMatchingFolders(root))
                 {
                     string userName = Path.GetFileName(folderPath);
@@ -292,7 +292,7 @@ namespace Dorbefen.FlexProfiles.Support
                     // path below the archive folder.
                     yield return new ProfileTag
                     {
-                        Label = ((string)entry.Value),
+                        Label = (string)entry.Value,
                         ProfileArchivePath = path,
                         ProfileArchiveOffset = segments.Length,
                         UserName = userName
@@ -700,7 +700,7 @@ namespace Dorbefen.FlexProfiles.Support
         private void OnFileListItemSelectionChanged(object sender, ListViewItemSelectionChangedEventArgs e)
         {
             ListView listView = sender as ListView;
-            ResetButton.Enabled = (RestoreButton.Enabled = false);
+            ResetButton.Enabled = RestoreButton.Enabled = false;
             // With several items selected Reset is enabled without checking files, and Restore
             // stays disabled because it works on one archive only.
             int count = listView.SelectedIndices.Count;
@@ -745,13 +745,13 @@ namespace Dorbefen.FlexProfiles.Support
             {
                 MenuItem editItem = new MenuItem("Edit profile archive", OnEditItemClick);
                 // Editing needs exactly one existing archive and zip support.
-                editItem.Enabled = (archiveExists && singleSelection && FlexZip.CanZip);
+                editItem.Enabled = archiveExists && singleSelection && FlexZip.CanZip;
                 menu.MenuItems.Add(editItem);
             }
 
             MenuItem resetItem = new MenuItem(singleSelection ? "Reset profile archive" : "Reset multiple profile archives", OnResetItemClick);
             // With several items selected Reset is offered even if some archives are missing.
-            resetItem.Enabled = (archiveExists || !singleSelection);
+            resetItem.Enabled = archiveExists || !singleSelection;
             menu.MenuItems.Add(resetItem);
             MenuItem restoreItem = new MenuItem("Restore profile archive");
             if (singleSelection)
@@ -780,12 +780,12 @@ namespace Dorbefen.FlexProfiles.Support
                 }
             }
 
-            restoreItem.Enabled = (restoreItem.MenuItems.Count > 0);
+            restoreItem.Enabled = restoreItem.MenuItems.Count > 0;
             menu.MenuItems.Add(restoreItem);
             if (Settings.Default.AllowExploreManaged)
             {
                 MenuItem showItem = new MenuItem("Show profile archive in Windows Explorer", OnShowItemClick);
-                showItem.Enabled = (archiveExists && singleSelection);
+                showItem.Enabled = archiveExists && singleSelection;
                 menu.MenuItems.Add(showItem);
             }
 
@@ -881,7 +881,7 @@ namespace Dorbefen.FlexProfiles.Support
             }
             else
             {
-                if (!(keyData == (Keys.A | Keys.Control)))
+                if (keyData != (Keys.A | Keys.Control))
                 {
                     return base.ProcessCmdKey(ref msg, keyData);
                 }
@@ -1027,7 +1027,7 @@ namespace Dorbefen.FlexProfiles.Support
             };
             backgroundWorker.RunWorkerCompleted += delegate (object sender, RunWorkerCompletedEventArgs e)
             {
-                ((Form)dialog).Close();
+                dialog.Close();
                 if (e.Error != null)
                 {
                     string text = string.Format("Failed to save profile archive.{0}{1}", Environment.NewLine, e.Error.Message);
@@ -1047,7 +1047,7 @@ namespace Dorbefen.FlexProfiles.Support
             string subject = "this profile archive";
             foreach (ListViewItem selectedItem in FileList.SelectedItems)
             {
-                if (selectedItem.Tag is ArchiveTag { } archiveTag)
+                if (selectedItem.Tag is ArchiveTag archiveTag)
                 {
                     archives.Add(archiveTag.ProfileArchive);
                     // For a single selection the message names the item, and the count replaces it
@@ -1079,7 +1079,7 @@ namespace Dorbefen.FlexProfiles.Support
             dialog.Interval = 1000;
             dialog.TimerTick += delegate (object sender, CancelEventArgs e)
             {
-                ((Form)dialog).Opacity = 1.0;
+                dialog.Opacity = 1.0;
                 e.Cancel = true;
             };
             using BackgroundWorker backgroundWorker = new BackgroundWorker();
@@ -1094,7 +1094,7 @@ namespace Dorbefen.FlexProfiles.Support
             };
             backgroundWorker.RunWorkerCompleted += delegate (object sender, RunWorkerCompletedEventArgs e)
             {
-                ((Form)dialog).Close();
+                dialog.Close();
                 if (e.Error == null)
                 {
                     MessageBox.Show(this, "Successfully reset settings to default.", Text, MessageBoxButtons.OK);
@@ -1136,7 +1136,7 @@ namespace Dorbefen.FlexProfiles.Support
             dialog.Interval = 1000;
             dialog.TimerTick += delegate (object sender, CancelEventArgs e)
             {
-                ((Form)dialog).Opacity = 1.0;
+                dialog.Opacity = 1.0;
                 e.Cancel = true;
             };
             using BackgroundWorker backgroundWorker = new BackgroundWorker();
@@ -1147,7 +1147,7 @@ namespace Dorbefen.FlexProfiles.Support
             };
             backgroundWorker.RunWorkerCompleted += delegate (object sender, RunWorkerCompletedEventArgs e)
             {
-                ((Form)dialog).Close();
+                dialog.Close();
                 if (e.Error == null)
                 {
                     MessageBox.Show(this, "Successfully restored settings.", Text, MessageBoxButtons.OK);
@@ -1169,7 +1169,7 @@ namespace Dorbefen.FlexProfiles.Support
         {
             ListViewItem listViewItem = null;
             KryptonListItem kli = FolderList.SelectedItems.FirstOrDefault<KryptonListItem>();
-            ProfileTag tag = ((kli != null && kli.Tag is ProfileTag) ? ((ProfileTag)kli.Tag) : null);
+            ProfileTag tag = kli?.Tag as ProfileTag;
             SortedDictionary<string, string> logMenuItems = new SortedDictionary<string, string>();
             ProgressDialog d = new ProgressDialog(base.Text, $"Enumerating profile archives: {string.Empty}");
             using BackgroundWorker bgw = new BackgroundWorker();
@@ -1417,9 +1417,9 @@ namespace Dorbefen.FlexProfiles.Support
                 Exception error = e.Error;
                 if (error == null)
                 {
-                    if (e.Result is global::System.Pair<long, long> { } pair)
+                    if (e.Result is global::System.Pair<long, long> pair)
                     {
-                        TotalSizeLabel.Text = $"Total sizes: Profile archives {GetStringFromKBSize(pair.First)}{" – "}Profile archive backups {GetStringFromKBSize(pair.Second)}";
+                        TotalSizeLabel.Text = $"Total sizes: Profile archives {GetStringFromKBSize(pair.First)} – Profile archive backups {GetStringFromKBSize(pair.Second)}";
                     }
 
                     FileList.BeginUpdate();
@@ -1543,7 +1543,7 @@ namespace Dorbefen.FlexProfiles.Support
                     {
                         // The wildcard search already filters by folder name, and this check
                         // repeats it case-insensitively.
-                        if (string.IsNullOrEmpty(search) || !(item.UserName.IndexOf(search, StringComparison.InvariantCultureIgnoreCase) == -1))
+                        if (string.IsNullOrEmpty(search) || item.UserName.IndexOf(search, StringComparison.InvariantCultureIgnoreCase) != -1)
                         {
                             string escapedUserName = item.UserName.Replace("&", "&&");
                             // The comparison uses the escaped name because ShortText holds the
