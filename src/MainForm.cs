@@ -185,11 +185,10 @@ namespace Dorbefen.FlexProfiles.Support
                         throw new ArgumentException(string.Format("Profile archive folder '{0}' has label '{1}'.\r\n\r\nMatching profile archive backup path '{2}' has label '{3}'.\r\n\r\nNo backups will be displayed.", tag.UserName, tag.Label, text, item.Value as string));
                     }
 
-                    List<string> list = new List<string>(PathHelper.SplitPath(text));
                     tag.ProfileArchiveBackupPath = text;
                     // The offset equals the number of segments in the backup folder, so slicing a
                     // backup file by it gives its path relative to that folder.
-                    tag.ProfileArchiveBackupOffset = list.Count;
+                    tag.ProfileArchiveBackupOffset = PathHelper.SplitPath(text).Length;
                 }
             }
         }
@@ -225,10 +224,9 @@ namespace Dorbefen.FlexProfiles.Support
                         throw new ArgumentException(string.Format("Profile archive folder '{0}' has label '{1}'.\r\n\r\nMatching log file path '{2}' has label '{3}'.\r\n\r\nNo log files will be displayed.", tag.UserName, tag.Label, text, item.Value as string));
                     }
 
-                    List<string> list = new List<string>(PathHelper.SplitPath(text));
                     tag.LogPath = text;
                     // Here the offset leaves out the file name segment, unlike the backup offset.
-                    tag.LogOffset = list.Count - 1;
+                    tag.LogOffset = PathHelper.SplitPath(text).Length - 1;
                 }
             }
 
@@ -1397,9 +1395,9 @@ namespace Dorbefen.FlexProfiles.Support
                 FileList.Items.Clear();
                 FileList.EmptyText = string.Empty;
                 FileList.EndUpdate();
-                TotalSizeLabel.Text = $"Total sizes: Profile archives {GetStringFromKBSize(0L)}{" – "}Profile archive backups {GetStringFromKBSize(0L)}";
-                ResetButton.Enabled = (RestoreButton.Enabled = (LogViewButton.Enabled = false));
-                ResetButton.Tag = (RestoreButton.Tag = (LogViewButton.Tag = null));
+                TotalSizeLabel.Text = $"Total sizes: Profile archives {GetStringFromKBSize(0L)} – Profile archive backups {GetStringFromKBSize(0L)}";
+                ResetButton.Enabled = RestoreButton.Enabled = LogViewButton.Enabled = false;
+                ResetButton.Tag = RestoreButton.Tag = LogViewButton.Tag = null;
                 // The progress dialog was only shown modally when enable was true, so only then
                 // does it need closing. It is disposed in both cases.
                 if (enable)
@@ -1471,10 +1469,7 @@ namespace Dorbefen.FlexProfiles.Support
                     d.Opacity = 1.0;
                     e.Cancel = true;
                 };
-                if (enable)
-                {
-                    d.ShowDialog(this);
-                }
+                d.ShowDialog(this);
             }
         }
 
@@ -1617,16 +1612,13 @@ namespace Dorbefen.FlexProfiles.Support
                 d.Opacity = 1.0;
                 e.Cancel = true;
             };
-            if (enable)
-            {
-                d.ShowDialog(this);
-            }
+            d.ShowDialog(this);
         }
 
         private void UpdateProfileTag()
         {
             KryptonListItem kryptonListItem = FolderList.SelectedItems.FirstOrDefault<KryptonListItem>();
-            ProfileTag tag = ((kryptonListItem != null && kryptonListItem.Tag is ProfileTag) ? ((ProfileTag)kryptonListItem.Tag) : null);
+            ProfileTag tag = kryptonListItem?.Tag as ProfileTag;
             if (tag != null)
             {
                 bool allGroupsSelected = object.Equals(LABEL_DEFAULT, LabelCombo.SelectedItem);
